@@ -1,0 +1,22 @@
+using Jallenix.Models.Games;
+
+namespace Jallenix.Interface.Games;
+
+public interface IJallenixReviewGameService
+{
+    /// <summary>
+    /// No default body, so every implementer must supply a reset.
+    /// </summary>
+    void ResetSession();
+
+    /// <summary>
+    /// Default throws NotSupportedException unless an implementer overrides it for assigned
+    /// targets.
+    /// </summary>
+    Task<JallenixReviewRound> CreateRoundAsync(
+        Guid learnerProfileId,
+        GameTestTarget target,
+        bool englishLexemeAnswersOnly,
+        CancellationToken cancellationToken)
+        => throw new NotSupportedException("This game service does not support assigned targets.");
+}

@@ -1,0 +1,12 @@
+namespace Jallenix.Interface.Platform.Presentation;
+
+public interface IFlashcardPresentationService
+{
+   /// <summary>
+   /// Null leaves the animation choice to the implementation, unlike an explicit true or false.
+   /// </summary>
+   Task ShowAsync(
+      IReadOnlyCollection<string> learningItemStableKeys,
+      CancellationToken cancellationToken = default,
+      bool? showAnimations = null);
+}

@@ -1,0 +1,9 @@
+namespace Jallenix.Models.Games;
+
+/// <summary>
+/// Represents a displayed review answer choice.
+/// </summary>
+public sealed record JallenixReviewChoice(
+    string LearningItemStableKey,
+    string DisplayText,
+    bool IsCorrect);
