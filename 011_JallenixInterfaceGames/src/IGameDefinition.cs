@@ -1,3 +1,5 @@
+using Jallenix.Models.Games;
+
 namespace Jallenix.Interface.Games;
 
 public interface IGameDefinition
@@ -11,9 +13,11 @@ public interface IGameDefinition
 
     string Description { get; }
 
-    string TitleImageAssetKey { get; }
+    string? TitleImageAssetKey { get; }
 
-    string BackgroundImageAssetKey { get; }
+    string? BackgroundImageAssetKey { get; }
+
+    GameOrientationMode SupportedOrientations { get; }
 
     IReadOnlyCollection<string> SupportedSkillCodes { get; }
 

@@ -10,6 +10,21 @@ public interface IJallenixReviewGameService
     void ResetSession();
 
     /// <summary>
+    /// Returns null when nothing can be played.
+    /// </summary>
+    Task<JallenixReviewRound?> CreateRoundAsync(
+        Guid learnerProfileId,
+        IReadOnlyCollection<string> skillCodes,
+        bool englishLexemeAnswersOnly,
+        CancellationToken cancellationToken);
+
+    Task<JallenixReviewRoundResult> CompleteRoundAsync(
+        JallenixReviewRound round,
+        string selectedItemStableKey,
+        TimeSpan responseTime,
+        CancellationToken cancellationToken);
+
+    /// <summary>
     /// Default throws NotSupportedException unless an implementer overrides it for assigned
     /// targets.
     /// </summary>

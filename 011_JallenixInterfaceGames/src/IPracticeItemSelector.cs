@@ -2,6 +2,10 @@ namespace Jallenix.Interface.Games;
 
 public interface IPracticeItemSelector
 {
+    Task<IReadOnlyList<Models.Quests.PracticeCandidate>> SelectAsync(
+        Models.Games.PracticeSelectionRequest request,
+        CancellationToken cancellationToken);
+
     /// <summary>
     /// Default throws, so callers passing eligibility constraints need a selector that overrides
     /// this.

@@ -13,4 +13,9 @@ public interface IPracticeSelectionQueue
     void Invalidate(Guid? learnerProfileId = null);
 
     void Refresh(Guid learnerProfileId);
+
+    /// <summary>
+    /// The next queued candidates for a learner and skill, without taking them.
+    /// </summary>
+    IReadOnlyList<Models.Quests.PracticeCandidate> Peek(Guid learnerProfileId, string skillCode, string? questStableKey, int count);
 }

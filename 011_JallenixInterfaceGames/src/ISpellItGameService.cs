@@ -22,4 +22,9 @@ public interface ISpellItGameService
         Guid learnerProfileId,
         CancellationToken cancellationToken)
         => CreateRoundAsync(learnerProfileId, SpellItTileEligibility.Any, cancellationToken);
+
+    Task<SpellItRoundResult> CompleteRoundAsync(
+        SpellItRound round,
+        IReadOnlyList<string> selectedTiles,
+        CancellationToken cancellationToken);
 }

@@ -22,9 +22,9 @@ public sealed class JapaneseGrammarPhraseAnalyzer : IGrammarPhraseAnalyzer
 			// while the right token must be a plain noun.
 			if (conjunction.Role != TextTokenRole.Particle ||
 				conjunction.DictionaryForm != "の" ||
-				tokens[index - 1].Category != TextTokenCategory.NounOrSubWord &&
-				tokens[index - 1].Category != TextTokenCategory.PrefixNoun ||
-				tokens[index + 1].Category != TextTokenCategory.NounOrSubWord)
+				tokens[index - 1].Category != TextTokenCategory.Noun &&
+				tokens[index - 1].Category != TextTokenCategory.Prefix ||
+				tokens[index + 1].Category != TextTokenCategory.Noun)
 			{
 				continue;
 			}
@@ -33,15 +33,15 @@ public sealed class JapaneseGrammarPhraseAnalyzer : IGrammarPhraseAnalyzer
 			// Extension stops at a prefix noun, so a prefix noun can only be the leftmost part and
 			// never has nouns before it.
 			while (firstStart > 0 &&
-				tokens[firstStart - 1].Category == TextTokenCategory.NounOrSubWord &&
-				tokens[firstStart].Category == TextTokenCategory.NounOrSubWord)
+				tokens[firstStart - 1].Category == TextTokenCategory.Noun &&
+				tokens[firstStart].Category == TextTokenCategory.Noun)
 			{
 				firstStart -= 1;
 			}
 
 			var secondEnd = index + 1;
 			while (secondEnd + 1 < tokens.Count &&
-				tokens[secondEnd + 1].Category == TextTokenCategory.NounOrSubWord)
+				tokens[secondEnd + 1].Category == TextTokenCategory.Noun)
 			{
 				secondEnd += 1;
 			}
@@ -61,15 +61,15 @@ public sealed class JapaneseGrammarPhraseAnalyzer : IGrammarPhraseAnalyzer
 		{
 			var helper = tokens[index];
 
-			if (helper.Role != TextTokenRole.AuxiliaryVerb)
+			if (helper.Role != TextTokenRole.Auxiliary)
 			{
 				continue;
 			}
 
 			if (helper.DictionaryForm == "てる" &&
 				helper.Surface == "てる" &&
-				tokens[index - 1].Role == TextTokenRole.Verb &&
-				tokens[index - 1].Category == TextTokenCategory.IndependentWord)
+				tokens[index - 1].Category == TextTokenCategory.Verb &&
+				tokens[index - 1].Role == TextTokenRole.Lexical)
 			{
 				var mainVerb = tokens[index - 1];
 				candidates.Add(new(
@@ -84,8 +84,8 @@ public sealed class JapaneseGrammarPhraseAnalyzer : IGrammarPhraseAnalyzer
 				helper.Surface == "いる" &&
 				index >= 2 &&
 				tokens[index - 1].Surface is "て" or "で" &&
-				tokens[index - 2].Role == TextTokenRole.Verb &&
-				tokens[index - 2].Category == TextTokenCategory.IndependentWord)
+				tokens[index - 2].Category == TextTokenCategory.Verb &&
+				tokens[index - 2].Role == TextTokenRole.Lexical)
 			{
 				var mainVerb = tokens[index - 2];
 				var connector = tokens[index - 1];

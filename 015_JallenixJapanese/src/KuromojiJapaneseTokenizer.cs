@@ -77,7 +77,7 @@ public sealed class KuromojiJapaneseTokenizer : ITextTokenizer
         if (ContainsFeature(partOfSpeech, "固有名詞") ||
             ContainsFeature(partOfSpeech, "人名"))
         {
-            return TextTokenRole.ProperNoun;
+            return TextTokenRole.ProperName;
         }
 
         if (partOfSpeech?.StartsWith("感動詞", StringComparison.Ordinal) == true)
@@ -106,7 +106,7 @@ public sealed class KuromojiJapaneseTokenizer : ITextTokenizer
         if (partOfSpeech?.StartsWith("助動詞", StringComparison.Ordinal) == true)
         {
             return dictionaryForm == "だ"
-                ? TextTokenRole.CopulaOrCopulaLike
+                ? TextTokenRole.Copula
                 : TextTokenRole.Auxiliary;
         }
 
@@ -118,10 +118,10 @@ public sealed class KuromojiJapaneseTokenizer : ITextTokenizer
 
         if (partOfSpeech?.StartsWith("記号", StringComparison.Ordinal) == true)
         {
-            return TextTokenRole.Punctuation;
+            return TextTokenRole.Symbol;
         }
 
-        return TextTokenRole.Content;
+        return TextTokenRole.Lexical;
     }
 
     private static TextTokenCategory MapCategory(string? partOfSpeech)
@@ -134,9 +134,19 @@ public sealed class KuromojiJapaneseTokenizer : ITextTokenizer
             return TextTokenCategory.Pronoun;
         }
 
+        if (partOfSpeech?.StartsWith("名詞-数", StringComparison.Ordinal) == true)
+        {
+            return TextTokenCategory.Number;
+        }
+
         if (partOfSpeech?.StartsWith("名詞", StringComparison.Ordinal) == true)
         {
             return TextTokenCategory.Noun;
+        }
+
+        if (partOfSpeech?.StartsWith("接頭詞", StringComparison.Ordinal) == true)
+        {
+            return TextTokenCategory.Prefix;
         }
 
         if (partOfSpeech?.StartsWith("動詞", StringComparison.Ordinal) == true)
@@ -185,7 +195,7 @@ public sealed class KuromojiJapaneseTokenizer : ITextTokenizer
                 (i + 1 >= result.Length ||
                  result[i + 1].Surface is not ("て" or "た")))
             {
-                result[i] = current with { Role = TextTokenRole.GrammarCue };
+                result[i] = current with { Role = TextTokenRole.Fragment };
                 continue;
             }
 

@@ -4,7 +4,7 @@ namespace Jallenix.Interface.Data.Learning;
 
 public interface ILearnerProgressRepository
 {
-    Task<LearningItemProgress> GetProgressAsync(
+    Task<LearningItemProgress?> GetProgressAsync(
         Guid learnerProfileId,
         LearningItemReference item,
         string skillCode,

@@ -12,5 +12,7 @@ public enum TextTokenCategory
     Adjective,
     Adverb,
     Conjunction,
-    Other
+    Other,
+    Number,
+    Prefix
 }

@@ -10,5 +10,6 @@ public enum GameOrientationMode
 {
     None = 0,
     Portrait = 1 << 0,
-    Landscape = 1 << 1
+    Landscape = 1 << 1,
+    Both = Portrait | Landscape
 }
