@@ -61,20 +61,20 @@ public sealed class JallenixMathGameService : IJallenixMathGameService
         if (!Enum.IsDefined(mode)) throw new ArgumentOutOfRangeException(nameof(mode));
         var operation = mode switch
         {
-            MathPracticeMode.AdditionOnly => MathOperation.Add,
-            MathPracticeMode.SubtractionOnly => MathOperation.Subtract,
-            _ => _random.Next(2) == 0 ? MathOperation.Add : MathOperation.Subtract
+            MathPracticeMode.Addition => MathOperation.Addition,
+            MathPracticeMode.Subtraction => MathOperation.Subtraction,
+            _ => _random.Next(2) == 0 ? MathOperation.Addition : MathOperation.Subtraction
         };
         // The answer is picked first, then the operands are derived, so every operand and result
         // stays within 0..20 and subtraction never goes negative.
         var answer = _random.Next(MaximumNumber + 1);
         // For subtraction the first operand is drawn from answer..20; with answer 7 and first
         // value 12, the second value is 5.
-        var firstValue = operation == MathOperation.Add ? _random.Next(answer + 1) : _random.Next(answer, MaximumNumber + 1);
-        var secondValue = operation == MathOperation.Add ? answer - firstValue : firstValue - answer;
+        var firstValue = operation == MathOperation.Addition ? _random.Next(answer + 1) : _random.Next(answer, MaximumNumber + 1);
+        var secondValue = operation == MathOperation.Addition ? answer - firstValue : firstValue - answer;
         var forms = system.Numbers.ToDictionary(number => number.Value, number => number.Text);
         // The minus sign is U+2212, not an ASCII hyphen.
-        var symbol = operation == MathOperation.Add ? "+" : "−";
+        var symbol = operation == MathOperation.Addition ? "+" : "−";
         var completedEquation = $"{forms[firstValue]} {symbol} {forms[secondValue]} = ";
         // Wrong choices are the values closest to the answer, with ties broken at random; with
         // answer 0 they are 1, 2 and 3. The answer is then added and all four are shuffled.

@@ -35,14 +35,14 @@ public sealed class JallenixReviewGameService : IJallenixReviewGameService
     /// Reading rounds alternate prompt direction from this value unless English answers or
     /// listening fix the direction.
     /// </summary>
-    private JallenixReviewPromptDirection _nextDirection = JallenixReviewPromptDirection.ForeignToEnglish;
+    private JallenixReviewPromptDirection _nextDirection = JallenixReviewPromptDirection.PromptToAnswer;
 
     public JallenixReviewGameService(IPracticeItemSelector selector, IDistractorService distractors, IDistractorContentRepository content, ILearningService learning)
     {
         _selector = selector; _distractors = distractors; _content = content; _learning = learning;
     }
 
-    public void ResetSession() { _recentHistory.Clear(); _nextDirection = JallenixReviewPromptDirection.ForeignToEnglish; }
+    public void ResetSession() { _recentHistory.Clear(); _nextDirection = JallenixReviewPromptDirection.PromptToAnswer; }
 
     public async Task<JallenixReviewRound?> CreateRoundAsync(
         Guid learnerProfileId,
@@ -85,12 +85,12 @@ public sealed class JallenixReviewGameService : IJallenixReviewGameService
         // Because `is` binds tighter than `&&`, this reads as englishLexemeAnswersOnly && (type is
         // lexeme or phrase).
         var englishAnswers = englishLexemeAnswersOnly && target.ItemTypeCode is "lexeme" or "phrase";
-        // Listening always goes foreign to English. With English answers in reading it goes
-        // English to foreign. Otherwise it takes the alternating direction.
-        var direction = englishAnswers && !listening ? JallenixReviewPromptDirection.EnglishToForeign : listening ? JallenixReviewPromptDirection.ForeignToEnglish : _nextDirection;
-        string VisibleValue(GameContentItem item) => englishAnswers ? item.PromptText : direction == JallenixReviewPromptDirection.ForeignToEnglish ? item.AnswerText : item.PromptText;
+        // Listening always shows the prompt side. With English answers in reading it shows the
+        // answer side. Otherwise it takes the alternating direction.
+        var direction = englishAnswers && !listening ? JallenixReviewPromptDirection.AnswerToPrompt : listening ? JallenixReviewPromptDirection.PromptToAnswer : _nextDirection;
+        string VisibleValue(GameContentItem item) => englishAnswers ? item.PromptText : direction == JallenixReviewPromptDirection.PromptToAnswer ? item.AnswerText : item.PromptText;
         // The toggle advances only for reading rounds that used the alternating direction.
-        if (!listening && !englishAnswers) _nextDirection = direction == JallenixReviewPromptDirection.ForeignToEnglish ? JallenixReviewPromptDirection.EnglishToForeign : JallenixReviewPromptDirection.ForeignToEnglish;
+        if (!listening && !englishAnswers) _nextDirection = direction == JallenixReviewPromptDirection.PromptToAnswer ? JallenixReviewPromptDirection.AnswerToPrompt : JallenixReviewPromptDirection.PromptToAnswer;
         // The target is placed first so that, when choices are grouped by normalized visible text,
         // it always wins over a distractor that looks the same. Only after that are the choices
         // capped and shuffled.
@@ -105,7 +105,7 @@ public sealed class JallenixReviewGameService : IJallenixReviewGameService
         _recentHistory.Insert(0, new PracticeSelectionHistoryItem(target.StableKey, candidate.SkillCode));
         if (_recentHistory.Count > RecentHistoryLimit) _recentHistory.RemoveRange(RecentHistoryLimit, _recentHistory.Count - RecentHistoryLimit);
         return new JallenixReviewRound(learnerProfileId, target.StableKey, target.ItemTypeCode, candidate.SkillCode,
-            direction, listening ? "Listen" : englishAnswers ? target.AnswerText : direction == JallenixReviewPromptDirection.ForeignToEnglish ? target.PromptText : target.AnswerText, target.AnswerText, target.PromptText, target.PronunciationText, choices, masteryAwardMultiplier);
+            direction, listening ? "Listen" : englishAnswers ? target.AnswerText : direction == JallenixReviewPromptDirection.PromptToAnswer ? target.PromptText : target.AnswerText, target.AnswerText, target.PromptText, target.PronunciationText, choices, masteryAwardMultiplier);
     }
 
     public async Task<JallenixReviewRoundResult> CompleteRoundAsync(JallenixReviewRound round, string selectedItemStableKey, TimeSpan responseTime, CancellationToken ct)

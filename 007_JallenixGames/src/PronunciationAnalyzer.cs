@@ -84,33 +84,33 @@ public sealed class PronunciationAnalyzer : IPronunciationAnalyzer
         var durationRatio = reference.VoicedDuration.TotalMilliseconds <= 0
             ? (double?)null
             : learner.VoicedDuration.TotalMilliseconds / reference.VoicedDuration.TotalMilliseconds;
-        // A ratio of 1.1 (learner 10% slower) rates Strong; 1.3 rates Close; 1.5 rates
-        // NeedsPractice.
+        // A ratio of 1.1 (learner 10% slower) rates Good; 1.3 rates Close; 1.5 rates
+        // Different.
         var timingRating = durationRatio is null or <= 0
-            ? PronunciationRating.NeedsMoreData
+            ? PronunciationRating.NotEnoughData
             : durationRatio.Value is >= 0.85 and <= 1.15
-                ? PronunciationRating.Strong
+                ? PronunciationRating.Good
                 : durationRatio.Value is >= 0.65 and <= 1.35
                     ? PronunciationRating.Close
-                    : PronunciationRating.NeedsPractice;
+                    : PronunciationRating.Different;
 
         if (!reference.HasUsablePitchData || !learner.HasUsablePitchData)
         {
-            return new(timingRating, PronunciationRating.NeedsMoreData, false, durationRatio, null);
+            return new(timingRating, PronunciationRating.NotEnoughData, false, durationRatio, null);
         }
 
         var comparedPoints = Math.Min(reference.NormalizedPitchContour.Count, learner.NormalizedPitchContour.Count);
         if (comparedPoints < 5)
         {
-            return new(timingRating, PronunciationRating.NeedsMoreData, false, durationRatio, null);
+            return new(timingRating, PronunciationRating.NotEnoughData, false, durationRatio, null);
         }
 
         // Error is the mean absolute gap in semitones across the resampled contour points.
         var error = Enumerable.Range(0, comparedPoints)
             .Average(i => Math.Abs(reference.NormalizedPitchContour[i] - learner.NormalizedPitchContour[i]));
-        var pitchRating = error <= 1.5 ? PronunciationRating.Strong
+        var pitchRating = error <= 1.5 ? PronunciationRating.Good
             : error <= 3 ? PronunciationRating.Close
-            : PronunciationRating.NeedsPractice;
+            : PronunciationRating.Different;
         return new(timingRating, pitchRating, true, durationRatio, error);
     }
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Jallenix.Common.Extensions;
 using Jallenix.Interface.Platform.Storage;
 using Jallenix.Interface.Content;
 

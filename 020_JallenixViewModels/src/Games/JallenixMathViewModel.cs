@@ -86,7 +86,7 @@ public sealed partial class JallenixMathViewModel : ObservableObject, IGameLifec
         Choices = new ObservableCollection<JallenixMathChoiceViewModel>();
         Modes = new[]
         {
-            new MathModeOption(MathPracticeMode.AdditionAndSubtraction, "Addition and subtraction"),
+            new MathModeOption(MathPracticeMode.Mixed, "Addition and subtraction"),
             new MathModeOption(MathPracticeMode.Addition, "Addition"),
             new MathModeOption(MathPracticeMode.Subtraction, "Subtraction")
         };

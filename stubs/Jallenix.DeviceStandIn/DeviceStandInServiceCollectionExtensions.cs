@@ -1,0 +1,20 @@
+// Registers the stand-in for the phone in place of the device services MauiProgram registers.
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Storage;
+
+namespace Jallenix.DeviceStandIn;
+
+public static class DeviceStandInServiceCollectionExtensions
+{
+    /// <summary>
+    /// Call after the app's own registrations, so that the stand-in takes the device's place. The
+    /// device keeps its folders under deviceDirectory; the app package is the app's packaged
+    /// Resources/Raw folder beside the running program.
+    /// </summary>
+    public static IServiceCollection AddDeviceStandIn(this IServiceCollection services, string deviceDirectory)
+    {
+        var packageDirectory = Path.Combine(AppContext.BaseDirectory, "Resources", "Raw");
+        services.AddSingleton<IFileSystem>(new StandInFileSystem(deviceDirectory, packageDirectory));
+        return services;
+    }
+}
