@@ -20,14 +20,14 @@ public sealed class QuestService : IQuestService, ILearningResultCommittedHandle
     private bool _disposed;
     private static QuestDefinition RetainKnowledgeDefinition { get; } = new(
         StableKey: "system:retain-knowledge",
-        SourceKey: "system",
-        DisplayName: "Retain Knowledge",
+        TargetLanguageCode: "",
+        Title: "Retain Knowledge",
         Description: null,
         SortOrder: int.MaxValue,
-        IsBuiltIn: true,
+        IsActive: true,
         Items: [],
         Options: [new QuestOption("all-existing", "Everything learned", 1, true, [])],
-        IsAutomatic: true);
+        IsFree: true);
     private readonly QuestPracticePacing _pacing;
 
     public QuestService(IQuestRepository quests, ILearnerQuestRepository learnerQuests, ILearnerProgressRepository progress,
