@@ -1,5 +1,7 @@
 // Registers the stand-in for the phone in place of the device services MauiProgram registers.
+using Jallenix.Platforms.Maui.Pronunciation;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Storage;
 
 namespace Jallenix.DeviceStandIn;
@@ -15,6 +17,11 @@ public static class DeviceStandInServiceCollectionExtensions
     {
         var packageDirectory = Path.Combine(AppContext.BaseDirectory, "Resources", "Raw");
         services.AddSingleton<IFileSystem>(new StandInFileSystem(deviceDirectory, packageDirectory));
+        services.AddSingleton<IPreferences>(new StandInPreferences());
+        services.AddSingleton<IShare>(new StandInShare(deviceDirectory));
+        services.AddSingleton<IFilePicker>(new StandInFilePicker(deviceDirectory));
+        // The voices stand in at the project's own seam, as MAUI has no public way to make a Locale.
+        services.AddSingleton<ITextToSpeechEngine>(new StandInTextToSpeechEngine());
         return services;
     }
 }
