@@ -174,7 +174,7 @@ public partial class ShopViewModel : ObservableObject
             var results = await _repository.SearchAsync(activeFilter, ct);
             ct.ThrowIfCancellationRequested();
             foreach (var quest in results.Take(PageSize))
-                Quests.Add(new ShopQuestCard(quest.Title, quest.Description, string.Join(" · ", new[] { LanguageName(quest.TargetLanguageCode), $"{quest.DifficultyScheme.ToUpperInvariant()} {quest.DifficultyCode}".Trim(), $"{quest.ItemCount} items", quest.Author }.Where(s => !string.IsNullOrWhiteSpace(s))), quest.IsFree ? "Free" : "Paid"));
+                Quests.Add(new ShopQuestCard(quest.Title, quest.Description, string.Join(" · ", new[] { LanguageName(quest.TargetLanguageCode), $"{quest.DifficultyScheme?.ToUpperInvariant()} {quest.DifficultyCode}".Trim(), $"{quest.ItemCount} items", quest.Author }.Where(s => !string.IsNullOrWhiteSpace(s))), quest.IsFree ? "Free" : "Paid"));
             HasMore = results.Count > PageSize;
             // For example, "50+ quests" when more pages remain.
             ResultSummary = $"{Quests.Count}{(HasMore ? "+" : "")} {(Quests.Count == 1 ? "quest" : "quests")}";
@@ -193,6 +193,13 @@ public partial class ShopViewModel : ObservableObject
             if (ReferenceEquals(_searchCancellation, cancellation)) { _searchCancellation = null; IsSearching = false; }
         }
     }
+
+    // Each change of the text or a filter starts a fresh search.
+    partial void OnSearchTextChanged(string value) => _ = SearchAsync();
+    partial void OnSelectedLanguageChanged(ShopFilterChoice? value) => _ = SearchAsync();
+    partial void OnSelectedDifficultyChanged(ShopFilterChoice? value) => _ = SearchAsync();
+    partial void OnSelectedTopicChanged(ShopFilterChoice? value) => _ = SearchAsync();
+    partial void OnSelectedPriceChanged(ShopFilterChoice? value) => _ = SearchAsync();
 
     [RelayCommand] private void ToggleFilters() => ShowFilters = !ShowFilters;
     [RelayCommand]
