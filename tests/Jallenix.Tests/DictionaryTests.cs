@@ -7,7 +7,9 @@ using Jallenix.Dictionary;
 using Jallenix.Models.Content;
 using Jallenix.Models.Games;
 using Jallenix.Platforms.Maui.Content;
+using Jallenix.Platforms.Maui.Pronunciation;
 using Jallenix.Platforms.Maui.Storage;
+using Jallenix.Queries;
 using Jallenix.ViewModels.Dictionary;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -87,10 +89,13 @@ public sealed class DictionaryTests : IDisposable
     [Fact]
     public async Task WordDetailsShowReadingSensesAndKanjiWithImagesOrTheirMessages()
     {
-        // Pronunciation and the quests holding the word come with their own services (platform and
-        // quest issues); without a quest service the quest list stays empty and the word stays.
+        // The quests holding the word come with the quest service (quest issue); without one the
+        // quest list stays empty and the word stays.
+        var voices = new StandInTextToSpeechEngine();
         var details = new WordDetailsViewModel(
-            _lexemes, null!, NullLogger<WordDetailsViewModel>.Instance, null!, new PackagedContentImageCatalog(_storage));
+            _lexemes,
+            new MauiPronunciationService(voices, new PronunciationConfig { LanguageCode = "ja", PreferredRegionCode = "JP" }, NullLogger<MauiPronunciationService>.Instance),
+            NullLogger<WordDetailsViewModel>.Instance, null!, new PackagedContentImageCatalog(_storage));
 
         await details.LoadAsync("ja:lexeme:yama ", default);
         Assert.Null(details.ErrorMessage);
@@ -101,6 +106,8 @@ public sealed class DictionaryTests : IDisposable
         var kanji = Assert.Single(details.Graphemes);
         Assert.Equal(("山", "mountain"), (kanji.Text, kanji.MeaningsSummary));
         Assert.True(File.Exists(Assert.Single(kanji.MnemonicImages)));
+        await details.PlayPronunciationCommand.ExecuteAsync(null);
+        Assert.Equal(("やま", "ja-JP"), (Assert.Single(voices.Spoken).Text, voices.Spoken.Single().Locale.Id));
 
         await details.LoadAsync("ja:lexeme:nothing", default);
         Assert.Equal("Word not found.", details.ErrorMessage);
@@ -133,16 +140,31 @@ public sealed class DictionaryTests : IDisposable
     [Fact]
     public async Task GameContentGivesItemsByKeyAndCompatibleDistractors()
     {
-        // Only user phrase keys reach the learner database.
-        var content = new SqliteDistractorContentRepository(_database, new AppConfig(), null!);
+        var learner = new LearnerDatabaseService(new LearnerDatabaseProvisioner(), new LearnerConfig(), _storage);
+        await learner.InitializeAsync(default);
+        await using (var connection = learner.CreateWritableConnection())
+        {
+            await connection.OpenAsync();
+            foreach (var (key, prompt, answer) in new[] { ("user:ja:phrase:1", "I eat.", "食べます。"), ("user:ja:phrase:2", "I drink.", "飲みます。") })
+            {
+                await using var insert = connection.CreateCommand();
+                insert.CommandText = Query.UserPhraseInsert;
+                foreach (var (name, value) in new[] { ("@key", key), ("@language", "ja"), ("@explanationLanguage", "en"), ("@pattern", "masu"), ("@prompt", prompt), ("@answer", answer), ("@pronunciation", answer), ("@writingSystem", "japanese") })
+                    insert.Parameters.AddWithValue(name, value);
+                await insert.ExecuteNonQueryAsync();
+            }
+        }
+        var content = new SqliteDistractorContentRepository(_database, new AppConfig(), learner);
 
-        var items = await content.GetItemsAsync(["ja:lexeme:inu", "ja:phrase:travel:hello", "ja:grapheme:72ac", "ja:lexeme:inu", "ja:lexeme:nothing"], default);
+        var items = await content.GetItemsAsync(["ja:lexeme:inu", "user:ja:phrase:1", "ja:phrase:travel:hello", "ja:grapheme:72ac", "ja:lexeme:inu", "ja:lexeme:nothing"], default);
         Assert.Equal(
             [new("ja:grapheme:72ac", "grapheme", "kanji", "dog", "犬", "ケン", false, true),
              new("ja:lexeme:inu", "lexeme", "kanji", "dog", "犬", "いぬ", false, true),
-             new GameContentItem("ja:phrase:travel:hello", "phrase", "japanese", "Hello.", "こんにちは。", "こんにちは。", false, true)],
+             new("ja:phrase:travel:hello", "phrase", "japanese", "Hello.", "こんにちは。", "こんにちは。", false, true),
+             new GameContentItem("user:ja:phrase:1", "phrase", "japanese", "I eat.", "食べます。", "食べます。", false, true)],
             items);
         Assert.Null(await content.GetItemAsync("ja:lexeme:nothing", default));
+        Assert.Equal("user:ja:phrase:2", Assert.Single(await content.GetCompatibleCandidatesAsync("user:ja:phrase:1", 5, default)).StableKey);
 
         // 時 shares 日 with 明 and 間, so they come first.
         var candidates = await content.GetCompatibleCandidatesAsync("ja:grapheme:6642", 2, default);
