@@ -1,4 +1,5 @@
 // Registers the stand-in for the phone in place of the device services MauiProgram registers.
+using Jallenix.Interface.Platform.Speech;
 using Jallenix.Platforms.Maui.Pronunciation;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
@@ -22,6 +23,14 @@ public static class DeviceStandInServiceCollectionExtensions
         services.AddSingleton<IFilePicker>(new StandInFilePicker(deviceDirectory));
         // The voices stand in at the project's own seam, as MAUI has no public way to make a Locale.
         services.AddSingleton<ITextToSpeechEngine>(new StandInTextToSpeechEngine());
+        // So do the microphone, recogniser, speaker and voice: one instance behind the four speech
+        // interfaces, in MauiSpeechAudioService's place.
+        var speech = new StandInSpeech(deviceDirectory);
+        services.AddSingleton(speech);
+        services.AddSingleton<ISpeechReferenceService>(speech);
+        services.AddSingleton<ISpeechRecognitionService>(speech);
+        services.AddSingleton<IAudioRecordingService>(speech);
+        services.AddSingleton<IAudioPlaybackService>(speech);
         return services;
     }
 }
