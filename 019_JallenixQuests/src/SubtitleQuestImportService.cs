@@ -36,8 +36,8 @@ public sealed class SubtitleQuestImportService(
 
     private async Task<ImportedQuestResult> ImportCoreAsync(SubtitleDownloadResult subtitle, SubtitleDownloadResult? englishSubtitle, string displayName, string? sourceIdentity, CancellationToken cancellationToken)
     {
-        IReadOnlyList<SubtitleCue> cues = await parser.ParseAsync(subtitle.Content, cancellationToken);
-        IReadOnlyList<SubtitleCue>? englishCues = englishSubtitle is null ? null : await parser.ParseAsync(englishSubtitle.Content, cancellationToken);
+        IReadOnlyList<SubtitleCue> cues = await parser.ParseCuesAsync(subtitle.FilePath, cancellationToken);
+        IReadOnlyList<SubtitleCue>? englishCues = englishSubtitle is null ? null : await parser.ParseCuesAsync(englishSubtitle.FilePath, cancellationToken);
         if (englishCues is not null && englishSubtitle is not null
             && !EpisodeIdentifiersMatch(Path.GetFileName(subtitle.FileName), Path.GetFileName(englishSubtitle.FileName)))
         {
@@ -61,7 +61,7 @@ public sealed class SubtitleQuestImportService(
         IGrammarPhraseAnalyzer? analyzer = phraseAnalyzers.FirstOrDefault(value => string.Equals(value.LanguageCode, subtitle.LanguageCode, StringComparison.OrdinalIgnoreCase));
         GrammarPhraseCandidate[] phraseCandidates = analyzer is null
             ? []
-            : analyzer.Analyze(cues).ToArray();
+            : cueTokens.SelectMany(analyzer.FindCandidates).ToArray();
         // Both dictionary form and surface are resolved, because the stable key falls back to a
         // surface when the dictionary form has no match.
         LexemeResolutionRequest[] requests = tokens.SelectMany(token => new[]
@@ -69,11 +69,11 @@ public sealed class SubtitleQuestImportService(
             new LexemeResolutionRequest(token.DictionaryForm!, token.Category),
             new LexemeResolutionRequest(token.Surface, token.Category)
         })
-        .Concat(phraseCandidates.SelectMany(value => value.ComponentDictionaryForms).Select(form => new LexemeResolutionRequest(form, TextTokenCategory.Word)))
+        .Concat(phraseCandidates.SelectMany(value => value.ComponentDictionaryForms).Select(form => new LexemeResolutionRequest(form, TextTokenCategory.Unknown)))
         .GroupBy(request => request.Representation, StringComparer.Ordinal)
         .Select(group => group.First())
         .ToArray();
-        IReadOnlyDictionary<string, string> resolved = await lexemes.ResolveIdentifiersAsync(tokenizer.LanguageCode, requests, cancellationToken);
+        IReadOnlyDictionary<string, string> resolved = await lexemes.ResolveStableKeysAsync(requests, cancellationToken);
         // Dictionary forms that resolve to no stable key keep a null StableKey and are dropped
         // from the quest below.
         var matched = counts.Select(pair => new
@@ -91,8 +91,8 @@ public sealed class SubtitleQuestImportService(
                 .OrderByDescending(group => group.Count())
                 .ThenBy(group => group.Key, StringComparer.Ordinal)
                 .First();
-            // Numbers and foreign words show their dictionary form and carry no reading.
-            bool keepsDictionaryForm = value.Tokens.Any(token => token.Category is TextTokenCategory.Number or TextTokenCategory.Foreign);
+            // Numbers show their dictionary form and carry no reading.
+            bool keepsDictionaryForm = value.Tokens.Any(token => token.Category is TextTokenCategory.Number);
             string? pronunciation = keepsDictionaryForm ? null : observed.Select(token => token.Reading).FirstOrDefault(reading => !string.IsNullOrWhiteSpace(reading));
             return new
             {
@@ -101,7 +101,7 @@ public sealed class SubtitleQuestImportService(
                 value.StableKey,
                 ObservedText = keepsDictionaryForm ? value.Key : observed.Key,
                 ObservedPronunciation = pronunciation,
-                Priority = value.Tokens.All(token => token.Role == TextTokenRole.ResponseParticle) ? 1 : 0
+                Priority = value.Tokens.All(token => token.Role == TextTokenRole.Interjection) ? 1 : 0
             };
         }).ToArray();
         // Several dictionary forms can resolve to the same stable key; their counts are summed and
@@ -137,7 +137,7 @@ public sealed class SubtitleQuestImportService(
         // Standalone words and phrases share one ranking: priority, then count, then words before
         // phrases on equal counts, then key; the index gives 1-based order.
         QuestItem[] items = selectedStandalone
-            .Concat(phrases.Select(value => (value.Phrase.StableKey, value.Count, true, (string?)null, (string?)null, 0, (string?)null)))
+            .Concat(phrases.Select(value => (StableKey: value.Phrase.StableKey, Count: value.Count, IsPhrase: true, ObservedText: (string?)null, ObservedPronunciation: (string?)null, Priority: 0, ContextualMeaning: (string?)null)))
             .OrderBy(value => value.Priority)
             .ThenByDescending(value => value.Count)
             .ThenBy(value => value.IsPhrase)
@@ -151,9 +151,10 @@ public sealed class SubtitleQuestImportService(
         string stableKey = CreateStableKey(tokenizer.LanguageCode, displayName, sourceKey);
         // The English file's hash is folded into the content hash, so pairing the same subtitle
         // with a different English file yields a different hash.
-        string englishPayload = englishSubtitle is null ? "" : $"english:{Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(englishSubtitle.Content))).ToLowerInvariant()}";
-        string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"{subtitle.Content}\n{englishPayload}"))).ToLowerInvariant();
-        ImportedQuestResult result = await quests.CreateImportedQuestAsync(new ImportedQuestInput(stableKey, hash, tokenizer.LanguageCode, learnerConfig.ExplanationLanguageCode, displayName, items, phraseItems, DateOnly.FromDateTime(DateTime.UtcNow)), cancellationToken);
+        string englishPayload = englishSubtitle is null ? "" : $"english:{Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(await File.ReadAllTextAsync(englishSubtitle.FilePath, cancellationToken)))).ToLowerInvariant()}";
+        string hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"{await File.ReadAllTextAsync(subtitle.FilePath, cancellationToken)}\n{englishPayload}"))).ToLowerInvariant();
+        await quests.CreateImportedQuestAsync(new ImportedQuestInput(stableKey, hash, tokenizer.LanguageCode, learnerConfig.ExplanationLanguageCode, displayName, items, phraseItems, DateOnly.FromDateTime(DateTime.UtcNow)), cancellationToken);
+        ImportedQuestResult result = new(stableKey, cues.Count, tokens.Length, counts.Count, selected.Length, matched.Count(value => value.StableKey is null), tokens.Length - standaloneTokens.Length, phrases.Length);
         return englishSubtitle is null
             ? result
             : result with { Message = "Bilingual quest imported. Audio generation is not available; improve discovery will use the English subtitle transcript." };
@@ -357,8 +358,8 @@ public sealed class SubtitleQuestImportService(
 
     private static bool IsStandaloneLearningItem(TextToken token)
     {
-        return token.Role is TextTokenRole.Standalone or TextTokenRole.SemanticModifier or TextTokenRole.ResponseParticle
-            && token.Category != TextTokenCategory.Punctuation;
+        return token.Role is TextTokenRole.Lexical or TextTokenRole.Interjection
+            && token.Role != TextTokenRole.Symbol;
     }
 
     private async Task<(PhraseLearningItem Phrase, int Count)[]> CreatePhrasesAsync(string languageCode, IReadOnlyList<GrammarPhraseCandidate> phraseCandidates, IGrammarPhraseAnalyzer analyzer, IReadOnlyDictionary<string, string> resolved, CancellationToken ct)
@@ -392,7 +393,7 @@ public sealed class SubtitleQuestImportService(
             }
 
             string stableKey = CreatePhraseStableKey(languageCode, value.PatternCode, value.Surface);
-            result.Add((new PhraseLearningItem(stableKey, languageCode, learnerConfig.ExplanationLanguageCode, value.PatternCode, meaning, value.Surface, value.Pronunciation, "japanese", componentKeys!), count));
+            result.Add((new PhraseLearningItem(stableKey, languageCode, learnerConfig.ExplanationLanguageCode, value.PatternCode, meaning, value.Surface, value.Pronunciation ?? value.Surface, "japanese", componentKeys!), count));
         }
         return [.. result];
     }

@@ -204,6 +204,15 @@ public sealed class SqliteQuestRepository : IQuestRepository, IUserQuestReposito
         await command.ExecuteNonQueryAsync(ct);
     }
 
+    /// <summary>
+    /// The quest gets the options every custom quest has; the content hash and import date are not
+    /// stored.
+    /// </summary>
+    public Task CreateImportedQuestAsync(Jallenix.Models.Content.ImportedQuestInput input, CancellationToken ct)
+    {
+        return UpsertAsync(new QuestDefinition(input.QuestStableKey, input.TargetLanguageCode, input.Title, null, 0, true, input.Items, UserQuestOptions, true), input.Phrases, ct);
+    }
+
     public async Task<QuestDefinition?> GetUserAsync(string questStableKey, CancellationToken ct)
     {
         return (await ReadUserAsync(questStableKey, ct)).SingleOrDefault();

@@ -17,6 +17,14 @@ public interface IUserQuestRepository
         IReadOnlyCollection<PhraseLearningItem> phrases,
         CancellationToken cancellationToken);
 
+    /// <summary>
+    /// Stores a quest built from subtitles as a user quest with its phrases; importing the same key
+    /// again replaces it.
+    /// </summary>
+    Task CreateImportedQuestAsync(
+        ImportedQuestInput input,
+        CancellationToken cancellationToken);
+
     Task<QuestDefinition?> GetUserAsync(
         string questStableKey,
         CancellationToken cancellationToken);

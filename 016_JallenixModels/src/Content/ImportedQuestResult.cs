@@ -1,7 +1,7 @@
 namespace Jallenix.Models.Content;
 
 /// <summary>
-/// The last two counts are zero whenever a caller leaves them out.
+/// The last two counts are zero and Message is null whenever a caller leaves them out.
 /// </summary>
 public sealed record ImportedQuestResult(
     string QuestStableKey,
@@ -11,4 +11,5 @@ public sealed record ImportedQuestResult(
     int MatchedLexemeCount,
     int UnmatchedTokenCount,
     int ExcludedContextDependentTokenCount = 0,
-    int MatchedPhraseCount = 0);
+    int MatchedPhraseCount = 0,
+    string? Message = null);
