@@ -1,0 +1,141 @@
+using System.Collections.ObjectModel;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Jallenix.Interface.Data.Games;
+using Jallenix.Interface.Games;
+using Jallenix.Interface.Learning;
+using Jallenix.Interface.Platform.Preferences;
+using Jallenix.Models.Games;
+using Microsoft.Extensions.Logging;
+
+namespace Jallenix.ViewModels.Games;
+
+/// <summary>
+/// Jallenix Drill: the items of one Match round are studied, then played through Review, Fast
+/// Flash, Review, Fast Flash and a final Match on the screens of those games, one stage after the
+/// other, until Complete.
+/// </summary>
+public sealed partial class JallenixDrillViewModel : GameScreenViewModel
+{
+    private readonly IJallenixMatchGameService _match;
+    private readonly IDistractorContentRepository _content;
+    private readonly IGamePreferences _preferences;
+    private GameTestTarget[] _targets = [];
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CurrentGame))]
+    private JallenixDrillStage _stage;
+
+    public JallenixDrillViewModel(
+        ICurrentLearnerService currentLearner,
+        IJallenixMatchGameService match,
+        IDistractorContentRepository content,
+        IGamePreferences preferences,
+        JallenixReviewViewModel review,
+        FastFlashViewModel fastFlash,
+        JallenixMatchViewModel matchScreen,
+        ILogger<JallenixDrillViewModel> logger)
+        : base(currentLearner, logger, "Jallenix Drill")
+    {
+        _match = match;
+        _content = content;
+        _preferences = preferences;
+        Review = review;
+        FastFlash = fastFlash;
+        Match = matchScreen;
+        foreach (var game in new GameScreenViewModel[] { review, fastFlash, matchScreen })
+        {
+            game.TargetsCompleted += (sender, args) =>
+            {
+                // A stage that is no longer showing cannot move the drill on.
+                if (ReferenceEquals(sender, CurrentGame))
+                {
+                    _ = AdvanceAsync();
+                }
+            };
+        }
+    }
+
+    public JallenixReviewViewModel Review { get; }
+    public FastFlashViewModel FastFlash { get; }
+    public JallenixMatchViewModel Match { get; }
+    public ObservableCollection<GameContentItem> StudyItems { get; } = [];
+
+    /// <summary>
+    /// The screen playing the current stage, or null while studying or once complete.
+    /// </summary>
+    public GameScreenViewModel? CurrentGame => Stage switch
+    {
+        JallenixDrillStage.FirstReview or JallenixDrillStage.SecondReview => Review,
+        JallenixDrillStage.FirstFastFlash or JallenixDrillStage.SecondFastFlash => FastFlash,
+        JallenixDrillStage.FinalMatch => Match,
+        _ => null
+    };
+
+    protected override void ResetSession()
+    {
+    }
+
+    protected override async Task LoadRoundAsync(CancellationToken cancellationToken)
+    {
+        var english = _preferences.EnglishAnswersOnly;
+        IReadOnlyList<Models.Quests.PracticeCandidate> candidates = [];
+        foreach (var skill in PracticeSkills(_preferences))
+        {
+            candidates = await _match.SelectCandidatesAsync(LearnerProfileId, skill, english, cancellationToken);
+            if (candidates.Count > 0)
+            {
+                break;
+            }
+        }
+
+        if (candidates.Count == 0)
+        {
+            ShowEmpty();
+            return;
+        }
+
+        _targets = [.. candidates.Select(candidate => new GameTestTarget(candidate.LearningItemStableKey, candidate.SkillCode, candidate.QuestStableKey, 1m))];
+        var items = (await _content.GetItemsAsync([.. _targets.Select(target => target.LearningItemStableKey)], cancellationToken))
+            .ToDictionary(item => item.StableKey, StringComparer.Ordinal);
+        foreach (var target in _targets)
+        {
+            StudyItems.Add(items[target.LearningItemStableKey]);
+        }
+
+        HasRound = true;
+    }
+
+    protected override void ClearRound()
+    {
+        Review.Stop();
+        FastFlash.Stop();
+        Match.Stop();
+        StudyItems.Clear();
+        Stage = JallenixDrillStage.Study;
+    }
+
+    /// <summary>
+    /// Ends the study stage and starts the first Review.
+    /// </summary>
+    [RelayCommand]
+    private Task FinishStudy() =>
+        HasRound && Stage == JallenixDrillStage.Study && !IsPaused ? AdvanceAsync() : Task.CompletedTask;
+
+    private Task AdvanceAsync()
+    {
+        Stage++;
+        return Stage == JallenixDrillStage.Complete
+            ? Task.CompletedTask
+            : CurrentGame!.PlayTargetsAsync(LearnerProfileId, _targets);
+    }
+
+    public override void Pause()
+    {
+        base.Pause();
+        CurrentGame?.Pause();
+    }
+
+    public override Task ResumeAsync() =>
+        CurrentGame is { } game && HasRound ? Task.WhenAll(base.ResumeAsync(), game.ResumeAsync()) : base.ResumeAsync();
+}
