@@ -12,7 +12,7 @@ namespace Jallenix.ViewModels.Games;
 /// The lifecycle the game screens share, in JallenixMathViewModel's shape: StartAsync resets the
 /// session and loads a round under a token that Pause and Stop cancel; saves run uncancelled and a
 /// stale one leaves the current round alone. Given targets, the screen plays them in order and
-/// raises TargetsCompleted when Next is pressed after the last. A timed screen's Clock stops while
+/// Next after the last runs the caller's completion. A timed screen's Clock stops while
 /// paused and once the round is answered.
 /// </summary>
 public abstract partial class GameScreenViewModel(
@@ -23,6 +23,7 @@ public abstract partial class GameScreenViewModel(
 {
     private CancellationTokenSource? _loadCts;
     private bool _initialized;
+    private Func<Task>? _targetsCompleted;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanAnswer))]
@@ -56,8 +57,6 @@ public abstract partial class GameScreenViewModel(
     [ObservableProperty]
     private string _statusMessage = string.Empty;
 
-    public event EventHandler? TargetsCompleted;
-
     public bool CanAnswer => HasRound && !HasAnswered && !IsPaused && !IsLoading && !IsSaving;
     protected Guid LearnerProfileId { get; private set; }
     protected GameClock? Clock { get; } = time is null ? null : new GameClock(time);
@@ -79,14 +78,16 @@ public abstract partial class GameScreenViewModel(
     }
 
     /// <summary>
-    /// Plays the given targets for the learner, one round per target, in a fresh session.
+    /// Plays the given targets for the learner, one round per target, in a fresh session; Next
+    /// after the last runs completed.
     /// </summary>
-    public Task PlayTargetsAsync(Guid learnerProfileId, IEnumerable<GameTestTarget> targets)
+    public Task PlayTargetsAsync(Guid learnerProfileId, IEnumerable<GameTestTarget> targets, Func<Task> completed)
     {
         Stop();
         _initialized = true;
         LearnerProfileId = learnerProfileId;
         Targets = new Queue<GameTestTarget>(targets);
+        _targetsCompleted = completed;
         ResetSession();
         return LoadAsync(LoadRoundAsync);
     }
@@ -94,13 +95,7 @@ public abstract partial class GameScreenViewModel(
     [RelayCommand(CanExecute = nameof(CanAdvance))]
     private Task Next()
     {
-        if (Targets is { Count: 0 })
-        {
-            TargetsCompleted?.Invoke(this, EventArgs.Empty);
-            return Task.CompletedTask;
-        }
-
-        return LoadAsync(LoadRoundAsync);
+        return Targets is { Count: 0 } ? _targetsCompleted!() : LoadAsync(LoadRoundAsync);
     }
 
     private bool CanAdvance() => HasAnswered && !IsSaving && !IsLoading;

@@ -43,17 +43,6 @@ public sealed partial class JallenixDrillViewModel : GameScreenViewModel
         Review = review;
         FastFlash = fastFlash;
         Match = matchScreen;
-        foreach (var game in new GameScreenViewModel[] { review, fastFlash, matchScreen })
-        {
-            game.TargetsCompleted += (sender, args) =>
-            {
-                // A stage that is no longer showing cannot move the drill on.
-                if (ReferenceEquals(sender, CurrentGame))
-                {
-                    _ = AdvanceAsync();
-                }
-            };
-        }
     }
 
     public JallenixReviewViewModel Review { get; }
@@ -127,7 +116,7 @@ public sealed partial class JallenixDrillViewModel : GameScreenViewModel
         Stage++;
         return Stage == JallenixDrillStage.Complete
             ? Task.CompletedTask
-            : CurrentGame!.PlayTargetsAsync(LearnerProfileId, _targets);
+            : CurrentGame!.PlayTargetsAsync(LearnerProfileId, _targets, AdvanceAsync);
     }
 
     public override void Pause()
