@@ -15,39 +15,25 @@ namespace Jallenix.ViewModels.Games;
 /// Flash, Review, Fast Flash and a final Match on the screens of those games, one stage after the
 /// other, until Complete.
 /// </summary>
-public sealed partial class JallenixDrillViewModel : GameScreenViewModel
+public sealed partial class JallenixDrillViewModel(
+    ICurrentLearnerService currentLearner,
+    IJallenixMatchGameService match,
+    IDistractorContentRepository content,
+    IGamePreferences preferences,
+    JallenixReviewViewModel review,
+    FastFlashViewModel fastFlash,
+    JallenixMatchViewModel matchScreen,
+    ILogger<JallenixDrillViewModel> logger) : GameScreenViewModel(currentLearner, logger, "Jallenix Drill")
 {
-    private readonly IJallenixMatchGameService _match;
-    private readonly IDistractorContentRepository _content;
-    private readonly IGamePreferences _preferences;
     private GameTestTarget[] _targets = [];
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CurrentGame))]
     private JallenixDrillStage _stage;
 
-    public JallenixDrillViewModel(
-        ICurrentLearnerService currentLearner,
-        IJallenixMatchGameService match,
-        IDistractorContentRepository content,
-        IGamePreferences preferences,
-        JallenixReviewViewModel review,
-        FastFlashViewModel fastFlash,
-        JallenixMatchViewModel matchScreen,
-        ILogger<JallenixDrillViewModel> logger)
-        : base(currentLearner, logger, "Jallenix Drill")
-    {
-        _match = match;
-        _content = content;
-        _preferences = preferences;
-        Review = review;
-        FastFlash = fastFlash;
-        Match = matchScreen;
-    }
-
-    public JallenixReviewViewModel Review { get; }
-    public FastFlashViewModel FastFlash { get; }
-    public JallenixMatchViewModel Match { get; }
+    public JallenixReviewViewModel Review { get; } = review;
+    public FastFlashViewModel FastFlash { get; } = fastFlash;
+    public JallenixMatchViewModel Match { get; } = matchScreen;
     public ObservableCollection<GameContentItem> StudyItems { get; } = [];
 
     /// <summary>
@@ -67,11 +53,11 @@ public sealed partial class JallenixDrillViewModel : GameScreenViewModel
 
     protected override async Task LoadRoundAsync(CancellationToken cancellationToken)
     {
-        var english = _preferences.EnglishAnswersOnly;
+        var english = preferences.EnglishAnswersOnly;
         IReadOnlyList<Models.Quests.PracticeCandidate> candidates = [];
-        foreach (var skill in PracticeSkills(_preferences))
+        foreach (var skill in PracticeSkills(preferences))
         {
-            candidates = await _match.SelectCandidatesAsync(LearnerProfileId, skill, english, cancellationToken);
+            candidates = await match.SelectCandidatesAsync(LearnerProfileId, skill, english, cancellationToken);
             if (candidates.Count > 0)
             {
                 break;
@@ -85,7 +71,7 @@ public sealed partial class JallenixDrillViewModel : GameScreenViewModel
         }
 
         _targets = [.. candidates.Select(candidate => new GameTestTarget(candidate.LearningItemStableKey, candidate.SkillCode, candidate.QuestStableKey, 1m))];
-        var items = (await _content.GetItemsAsync([.. _targets.Select(target => target.LearningItemStableKey)], cancellationToken))
+        var items = (await content.GetItemsAsync([.. _targets.Select(target => target.LearningItemStableKey)], cancellationToken))
             .ToDictionary(item => item.StableKey, StringComparer.Ordinal);
         foreach (var target in _targets)
         {
