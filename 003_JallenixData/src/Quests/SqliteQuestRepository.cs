@@ -252,9 +252,9 @@ public sealed class SqliteQuestRepository : IQuestRepository, IUserQuestReposito
             {
                 // The comparison is strict. With 80, a mastery of 79.9 is deleted and 80 is kept.
                 decimal threshold = removeProgressBelowMastery.Value;
-                // The temp table lives only on this connection, which is new on each call, so the
-                // name cannot clash with an earlier delete.
-                await ExecuteAsync(connection, transaction, "CREATE TEMP TABLE QuestDeleteItem(Id INTEGER PRIMARY KEY);", ct);
+                // The temp table lives on the connection, which the pool may hand out again, so an
+                // earlier delete's table is dropped first.
+                await ExecuteAsync(connection, transaction, "DROP TABLE IF EXISTS temp.QuestDeleteItem;CREATE TEMP TABLE QuestDeleteItem(Id INTEGER PRIMARY KEY);", ct);
                 // Keys are de-duplicated ordinally so the query text, built for
                 // protectedKeys.Length, gets one placeholder per distinct key.
                 string[] protectedKeys = protectedItemStableKeys.Distinct(StringComparer.Ordinal).ToArray();
