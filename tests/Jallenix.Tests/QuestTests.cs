@@ -115,7 +115,7 @@ public sealed class QuestTests : IDisposable
         // The second delete with removal meets the first one's temp table on the pooled connection.
         foreach (var removeLowMastery in new[] { true, true, false })
         {
-            await AddUserQuestAsync("user:ja:mine", "ja:grapheme:3042", "ja:lexeme:inu");
+            await AddUserQuestAsync("user:ja:mine", "ja:grapheme:3042", "ja:grapheme:5c71");
             await _app.Quests.SetSelectionAsync(_id, "user:ja:mine", "reading-only", true, default);
             await settings.LoadAsync("user:ja:mine");
             settings.RemoveLowMasteryItems = removeLowMastery;
@@ -125,7 +125,7 @@ public sealed class QuestTests : IDisposable
             Assert.Null(await _app.Repository.GetUserAsync("user:ja:mine", default));
             Assert.Empty(await _app.Quests.GetSelectionsAsync(_id, default));
             // あ belongs to the hiragana quest too, so its progress stays.
-            Assert.Equal(removeLowMastery ? ["ja:grapheme:3042"] : ["ja:grapheme:3042", "ja:lexeme:inu"],
+            Assert.Equal(removeLowMastery ? ["ja:grapheme:3042"] : ["ja:grapheme:3042", "ja:grapheme:5c71"],
                 (await _app.Progress.GetAllProgressAsync(_id, default)).Select(row => row.LearningItem.StableKey).Order());
         }
     }
@@ -176,6 +176,24 @@ public sealed class QuestTests : IDisposable
         Assert.Equal(6, candidates.Count);
         Assert.Equal("ja:grapheme:3042", candidates[^1].LearningItemStableKey);
         Assert.Single(candidates, candidate => candidate.QuestStableKey == "ja:quest:numbers");
+    }
+
+    [Fact]
+    public async Task PackagedQuestsAreInstalledAgainOnlyWhenTheirVersionDiffers()
+    {
+        await _app.Quests.GetAvailableQuestsAsync(default);
+        foreach (var (change, title) in new[] { ("UPDATE Quest SET Title='Old';", "Old"), ("UPDATE DatabaseMetadata SET Value='0';", "Hiragana") })
+        {
+            await using (var connection = new SqliteConnection($"Data Source={Path.Combine(_dir, "appdata", "JallenixQuest.Quests.db")};Pooling=False"))
+            {
+                connection.Open();
+                using var command = connection.CreateCommand();
+                command.CommandText = change;
+                command.ExecuteNonQuery();
+            }
+
+            Assert.Equal(title, (await Compose(_dir).Repository.GetAsync(Hiragana, default))!.Title);
+        }
     }
 
     private QuestsViewModel NewQuestsViewModel() => new(_app.Learner, _app.Quests, NullLogger<QuestsViewModel>.Instance);
