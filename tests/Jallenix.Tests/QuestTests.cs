@@ -140,8 +140,9 @@ public sealed class QuestTests : IDisposable
         await _app.Study.LoadAsync();
 
         Assert.Null(_app.Study.ErrorMessage);
+        Assert.Equal(["ja:grapheme:5c71", "ja:lexeme:inu"], _app.Study.Cards.Select(card => card.StableKey));
         var (mountain, dog) = (_app.Study.Cards[0], _app.Study.Cards[1]);
-        Assert.Equal(("ja:grapheme:5c71", "山"), (mountain.StableKey, mountain.TargetText));
+        Assert.Equal("山", mountain.TargetText);
         Assert.EndsWith("ja_grapheme_5c71.png", mountain.ImagePath);
         Assert.Equal(("犬", "dog", "いぬ", 60m), (dog.TargetText, dog.ExplanationText, dog.PronunciationText, dog.MasteryPercent));
         Assert.Equal(("Reading 60%", "Listening -%", false), (dog.ReadingMasteryText, dog.ListeningMasteryText, dog.HasImage));
