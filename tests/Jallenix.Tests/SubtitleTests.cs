@@ -1,5 +1,11 @@
 using Jallenix.Common.Configuration;
+using Jallenix.Data.Dictionary;
+using Jallenix.Data.Games;
+using Jallenix.Data.Learning;
+using Jallenix.Data.Quests;
+using Jallenix.Database;
 using Jallenix.DeviceStandIn;
+using Jallenix.Learning;
 using Jallenix.Japanese;
 using Jallenix.Models.Content;
 using Jallenix.OpenSubtitles;
@@ -7,12 +13,14 @@ using Jallenix.OpenSubtitlesServer;
 using Jallenix.Platforms.Maui.Storage;
 using Jallenix.Quests;
 using Jallenix.ViewModels.Quests;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Jallenix.Tests;
 
 public sealed class SubtitleTests : IAsyncLifetime
 {
+    private static readonly LearnerConfig Learner = new() { TargetLanguageCode = "ja", ExplanationLanguageCode = "en" };
     private readonly string _dir = Directory.CreateTempSubdirectory("jallenix-subtitles-").FullName;
     private OpenSubtitlesReplacement _server = null!;
     private MauiApplicationStorage _storage = null!;
@@ -29,7 +37,58 @@ public sealed class SubtitleTests : IAsyncLifetime
     {
         _http.Dispose();
         await _server.DisposeAsync();
+        SqliteConnection.ClearAllPools();
         Directory.Delete(_dir, recursive: true);
+    }
+
+    [Fact]
+    public async Task SearchPickAndImportGiveAUserQuestOfDictionaryWordsAndCuePhrasesThatCanBeActivated()
+    {
+        var app = Compose();
+        app.Screen.Query = "dog";
+        await app.Screen.SearchCommand.ExecuteAsync(null);
+        app.Screen.SelectedFeature = Assert.Single(app.Screen.Results);
+        await app.Screen.ImportCommand.ExecuteAsync(null);
+
+        Assert.Equal("Quest \"The Dog's Book\" created with 10 words and 2 phrases.", app.Screen.StatusMessage);
+        Assert.NotNull(app.Screen.ImportedQuest!.Message);
+        var quest = Assert.Single(await app.Quests.GetAvailableQuestsAsync(default), q => q.Title == "The Dog's Book");
+        var keys = quest.Items.Select(item => item.LearningItemStableKey).ToArray();
+        Assert.Equal(
+            ["ame", "hon", "inu", "kyou", "mizu", "neko", "nomu", "sakana", "sensei", "taberu"],
+            keys.Where(key => key.StartsWith("ja:lexeme:")).Select(key => key["ja:lexeme:".Length..]).Order());
+        var phrases = keys.Where(key => key.StartsWith("user:ja:phrase:")).ToArray();
+        Assert.Equal(["dog's book", "is eating"], (await app.Content.GetItemsAsync(phrases, default)).Select(item => item.PromptText).Order());
+        var id = (await app.Learner.GetCurrentAsync(default)).Id;
+        await app.Quests.SetSelectionAsync(id, quest.StableKey, "reading-only", true, default);
+        Assert.Contains(new(id, quest.StableKey, "reading-only", true), await app.Quests.GetSelectionsAsync(id, default));
+        var practice = await app.Quests.GetPracticeCandidatesAsync(id, [quest.StableKey], default);
+        Assert.NotEmpty(practice);
+        Assert.All(practice, candidate => Assert.Contains(candidate.LearningItemStableKey, keys));
+    }
+
+    [Fact]
+    public async Task ImportFromAUrlGivesAUserQuestOfTheFilesWords()
+    {
+        var app = Compose();
+        app.Screen.SubtitleUrl = new Uri(_server.BaseUri, "files/2012.ja.srt").ToString();
+        await app.Screen.ImportFromUrlCommand.ExecuteAsync(null);
+
+        var quest = Assert.Single(await app.Quests.GetAvailableQuestsAsync(default), q => q.StableKey == app.Screen.ImportedQuest!.QuestStableKey);
+        Assert.Equal("2012.ja", quest.Title);
+        Assert.Equal(["ja:lexeme:ame", "ja:lexeme:ashita", "ja:lexeme:iku", "ja:lexeme:kawa", "ja:lexeme:kuruma"], quest.Items.Select(item => item.LearningItemStableKey).Order());
+    }
+
+    [Fact]
+    public async Task ASubtitleWithNoKnownWordsImportsWithTheCountsSayingSo()
+    {
+        var app = Compose();
+        app.Screen.SubtitleUrl = new Uri(_server.BaseUri, "files/menu.ja.srt").ToString();
+        await app.Screen.ImportFromUrlCommand.ExecuteAsync(null);
+
+        var result = app.Screen.ImportedQuest!;
+        Assert.Equal((2, 4, 3, 0, 3, 0), (result.CueCount, result.TokenCount, result.UniqueTokenCount, result.MatchedLexemeCount, result.UnmatchedTokenCount, result.MatchedPhraseCount));
+        Assert.Equal("No known words were found in \"menu.ja\"; the quest is empty.", app.Screen.StatusMessage);
     }
 
     [Fact]
@@ -56,6 +115,20 @@ public sealed class SubtitleTests : IAsyncLifetime
         Assert.Equal("dog's book", analyzer.ComposeMeaning(found[0], ["dog", "book; volume"], "en"));
         Assert.Equal("is eating", analyzer.ComposeMeaning(found[1], ["to eat"], "en"));
         Assert.Null(analyzer.ComposeMeaning(found[1], ["to eat"], "fr"));
+    }
+
+    [Fact]
+    public async Task TokenDictionaryFormsResolveToTheWordsOfTheShippedDictionary()
+    {
+        var tokens = new KuromojiJapaneseTokenizer().Tokenize("先生は水を飲みます。テレビを見ている。ピザ！");
+
+        var lexemes = Compose().Lexemes;
+        var resolved = await lexemes.ResolveStableKeysAsync(tokens.Select(token => new LexemeResolutionRequest(token.DictionaryForm, token.Category)).ToArray(), default);
+
+        Assert.Equal(
+            ["ja:lexeme:sensei", "ja:lexeme:mizu", "ja:lexeme:nomu", "ja:lexeme:terebi", "ja:lexeme:miru", null],
+            tokens.Where(token => token.Role == TextTokenRole.Lexical).Select(token => resolved.GetValueOrDefault(token.DictionaryForm)));
+        Assert.Empty(await lexemes.ResolveStableKeysAsync(Array.Empty<LexemeResolutionRequest>(), default));
     }
 
     [Fact]
@@ -86,6 +159,29 @@ public sealed class SubtitleTests : IAsyncLifetime
         await screen.SearchCommand.ExecuteAsync(null);
         Assert.Equal("Type a film or show title to search.", screen.StatusMessage);
         Assert.Empty(screen.Results);
+    }
+
+    /// <summary>
+    /// The import and quest services as the app joins them, on the device stand-in and the shipped
+    /// content, with the subtitle source pointed at the replacement server.
+    /// </summary>
+    private (BuildQuestViewModel Screen, QuestService Quests, CurrentLearnerService Learner, SqliteDistractorContentRepository Content, SqliteLexemeRepository Lexemes) Compose()
+    {
+        var appConfig = new AppConfig();
+        var content = new ContentDatabaseService(new ContentDatabaseConfig
+        {
+            CorePackagedAssetName = "JallenixQuest.Core.db",
+            InstalledCoreFileName = "JallenixQuest.Core.db",
+            LanguageContentPackagedAssetName = "JallenixQuest.Content.ja.db",
+            InstalledLanguageContentFileName = "JallenixQuest.Content.ja.db",
+        }, _storage);
+        var learnerDatabase = new LearnerDatabaseService(new LearnerDatabaseProvisioner(), Learner, _storage);
+        var questRepository = new SqliteQuestRepository(new QuestDatabaseService(new QuestDatabaseConfig(), _storage), learnerDatabase);
+        var lexemes = new SqliteLexemeRepository(content, appConfig, new SqliteGraphemeRepository(content, appConfig));
+        var items = new SqliteDistractorContentRepository(content, appConfig, learnerDatabase);
+        var importer = new SubtitleQuestImportService(new SrtSubtitleTextParser(), [new KuromojiJapaneseTokenizer()], [new JapaneseGrammarPhraseAnalyzer()], lexemes, items, questRepository, Learner);
+        var quests = new QuestService(questRepository, new SqliteLearnerQuestRepository(learnerDatabase), new SqliteLearnerProgressRepository(learnerDatabase));
+        return (Screen(Source("test-key"), importer), quests, new CurrentLearnerService(new SqliteLearnerProfileRepository(learnerDatabase, Learner)), items, lexemes);
     }
 
     private OpenSubtitlesService Source(string apiKey) =>
