@@ -24,25 +24,19 @@ public sealed partial class JallenixTalkViewModel(
     IPronunciationAnalyzer analyzer,
     ISpeechRecognitionMatcher matcher,
     PronunciationConfig pronunciation,
-    ILogger<JallenixTalkViewModel> logger) : ObservableObject, IGameLifecycle
+    ILogger<JallenixTalkViewModel> logger) : GameScreenViewModel(currentLearner, logger, "Jallenix Talk")
 {
     private const int HistoryLength = 10;
-
+    private readonly ILogger _logger = logger;
     // For example "ja-JP", or "ja" when no region is preferred.
     private readonly string _locale = $"{pronunciation.LanguageCode}-{pronunciation.PreferredRegionCode}".TrimEnd('-');
     private readonly List<PracticeSelectionHistoryItem> _history = [];
     private SpeakingGameRound? _round;
-    private Guid _learnerProfileId;
-    private CancellationTokenSource? _loadCts;
-    private bool _initialized;
+    private CancellationTokenSource? _speechCts;
 
     [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(PlayReferenceCommand), nameof(StartRecordingCommand), nameof(StopRecordingCommand), nameof(NextCommand))]
+    [NotifyCanExecuteChangedFor(nameof(PlayReferenceCommand), nameof(StartRecordingCommand), nameof(StopRecordingCommand))]
     private SpeakingGameState _state;
-
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(PlayReferenceCommand), nameof(StartRecordingCommand), nameof(NextCommand))]
-    private bool _isPaused;
 
     [ObservableProperty]
     private SpeakingGameItem? _item;
@@ -50,35 +44,62 @@ public sealed partial class JallenixTalkViewModel(
     [ObservableProperty]
     private SpeakingRoundResult? _result;
 
-    [ObservableProperty]
-    private string _statusMessage = string.Empty;
-
-    private bool CanSpeak => _round is not null && !IsPaused && State is SpeakingGameState.Ready or SpeakingGameState.Result or SpeakingGameState.RecoverableError;
+    private bool CanPlay => _round is not null && State is SpeakingGameState.Ready or SpeakingGameState.Result or SpeakingGameState.RecoverableError;
+    /// <summary>
+    /// A round is said until it has a result; after an error it can be said again.
+    /// </summary>
+    private bool CanRecord => _round is not null && State is SpeakingGameState.Ready or SpeakingGameState.RecoverableError;
     private bool CanStopRecording => State == SpeakingGameState.Recording;
-    private bool CanAdvance => !IsPaused && State is SpeakingGameState.Result or SpeakingGameState.RecoverableError;
 
-    public async Task StartAsync()
+    protected override void ResetSession() => _history.Clear();
+
+    /// <summary>
+    /// Picks an item away from the recent ones, makes and analyses its reference voice and plays it.
+    /// </summary>
+    protected override async Task LoadRoundAsync(CancellationToken cancellationToken)
     {
-        Stop();
-        _history.Clear();
-        await RunAsync(async token =>
+        State = SpeakingGameState.LoadingItem;
+        var item = await game.SelectItemAsync(LearnerProfileId, [.. _history], cancellationToken);
+        if (item is null)
         {
-            _learnerProfileId = (await currentLearner.GetCurrentAsync(token)).Id;
-            _initialized = true;
-            await LoadItemAsync(token);
-        });
+            ShowEmpty();
+            return;
+        }
+
+        _history.Insert(0, new PracticeSelectionHistoryItem(item.StableKey, item.SelectionSkillCode));
+        if (_history.Count > HistoryLength)
+        {
+            _history.RemoveAt(HistoryLength);
+        }
+
+        Item = item;
+        State = SpeakingGameState.PreparingReference;
+        var audio = await reference.GenerateAsync(item.Reading, _locale, cancellationToken);
+        if (audio is null)
+        {
+            Fail("No voice is available to say this word.");
+            return;
+        }
+
+        _round = new SpeakingGameRound(item, audio, analyzer.Analyze(audio));
+        HasRound = true;
+        await PlayAsync(_round, cancellationToken);
     }
 
-    [RelayCommand(CanExecute = nameof(CanAdvance))]
-    private Task Next() => RunAsync(LoadItemAsync);
-
-    [RelayCommand(CanExecute = nameof(CanSpeak))]
-    private Task PlayReference() => RunAsync(token => PlayAsync(_round!, token));
-
-    [RelayCommand(CanExecute = nameof(CanSpeak))]
-    private Task StartRecording() => RunAsync(async token =>
+    protected override void ClearRound()
     {
+        _round = null;
+        Item = null;
         Result = null;
+    }
+
+    [RelayCommand(CanExecute = nameof(CanPlay))]
+    private Task PlayReference() => SpeakAsync(PlayAsync);
+
+    [RelayCommand(CanExecute = nameof(CanRecord))]
+    private Task StartRecording() => SpeakAsync(async (_, token) =>
+    {
+        StatusMessage = string.Empty;
         if (!await recognition.IsAvailableAsync(_locale, token))
         {
             Fail("Speech recognition is not available on this device.");
@@ -91,9 +112,8 @@ public sealed partial class JallenixTalkViewModel(
     });
 
     [RelayCommand(CanExecute = nameof(CanStopRecording))]
-    private Task StopRecording() => RunAsync(async token =>
+    private Task StopRecording() => SpeakAsync(async (round, token) =>
     {
-        var round = _round!;
         State = SpeakingGameState.Recognizing;
         var recognized = await recognition.StopListeningAsync(token);
         var audio = await recording.StopAsync(token);
@@ -111,120 +131,85 @@ public sealed partial class JallenixTalkViewModel(
         State = SpeakingGameState.Result;
         if (!matched)
         {
+            HasAnswered = true;
             return;
         }
 
-        try
-        {
-            // Not tied to pausing, so a correct answer already shown is still saved.
-            await game.RecordCorrectAsync(_learnerProfileId, round.Item.StableKey, CancellationToken.None);
-        }
-        catch (Exception ex)
-        {
-            logger.LogError(ex, "Jallenix Talk Speaking progress could not be saved.");
-            // A save that ends after a newer round began posts nothing on it.
-            if (ReferenceEquals(_round, round))
-            {
-                StatusMessage = "Some Speaking progress could not be saved.";
-            }
-        }
+        await SaveAsync(
+            () => game.RecordCorrectAsync(LearnerProfileId, round.Item.StableKey, CancellationToken.None),
+            () => ReferenceEquals(_round, round));
     });
 
-    /// <summary>
-    /// Picks the next item away from the recent ones, makes and analyses its reference voice and
-    /// plays it.
-    /// </summary>
-    private async Task LoadItemAsync(CancellationToken token)
-    {
-        _round = null;
-        Item = null;
-        Result = null;
-        StatusMessage = string.Empty;
-        State = SpeakingGameState.LoadingItem;
-        var item = await game.SelectItemAsync(_learnerProfileId, _history.ToArray(), token);
-        if (item is null)
-        {
-            Fail("Nothing to say yet. Activate a quest to practise speaking.");
-            return;
-        }
-
-        _history.Insert(0, new PracticeSelectionHistoryItem(item.StableKey, item.SelectionSkillCode));
-        if (_history.Count > HistoryLength)
-        {
-            _history.RemoveAt(HistoryLength);
-        }
-
-        Item = item;
-        State = SpeakingGameState.PreparingReference;
-        var audio = await reference.GenerateAsync(item.Reading, _locale, token);
-        if (audio is null)
-        {
-            Fail("No voice is available to say this word.");
-            return;
-        }
-
-        _round = new SpeakingGameRound(item, audio, analyzer.Analyze(audio));
-        await PlayAsync(_round, token);
-    }
-
-    private async Task PlayAsync(SpeakingGameRound round, CancellationToken token)
+    private async Task PlayAsync(SpeakingGameRound round, CancellationToken cancellationToken)
     {
         State = SpeakingGameState.PlayingReference;
-        await playback.PlayAsync(round.ReferenceAudio, token);
+        await playback.PlayAsync(round.ReferenceAudio, cancellationToken);
         State = SpeakingGameState.Ready;
     }
 
+    /// <summary>
+    /// Shows the error; Next offers another item, and a round that has its reference can be said
+    /// again.
+    /// </summary>
     private void Fail(string message)
     {
         StatusMessage = message;
         State = SpeakingGameState.RecoverableError;
+        HasAnswered = true;
     }
 
     /// <summary>
-    /// Runs a step under a token that Pause, Stop and the next step cancel; a failure is logged
-    /// and left recoverable.
+    /// Runs a step of the current round under a token that Pause, Stop and the next step cancel; a
+    /// failure is logged and left recoverable.
     /// </summary>
-    private async Task RunAsync(Func<CancellationToken, Task> step)
+    private async Task SpeakAsync(Func<SpeakingGameRound, CancellationToken, Task> step)
     {
-        _loadCts?.Cancel();
-        _loadCts?.Dispose();
+        if (_round is not { } round)
+        {
+            return;
+        }
+
+        CancelSpeech();
         CancellationTokenSource cts = new();
-        _loadCts = cts;
-        IsPaused = false;
+        _speechCts = cts;
         try
         {
-            await step(cts.Token);
+            await step(round, cts.Token);
         }
         catch (OperationCanceledException) when (cts.IsCancellationRequested)
         {
         }
         catch (Exception ex)
         {
-            logger.LogError(ex, "Jallenix Talk could not go on.");
+            _logger.LogError(ex, "Jallenix Talk could not play, record or recognise speech.");
             Fail("Something went wrong. Please try again.");
         }
         finally
         {
-            // Only the step that still owns _loadCts disposes of it; Pause or a newer step has
-            // already replaced it.
-            if (ReferenceEquals(_loadCts, cts))
+            // Only the step that still owns _speechCts disposes of it; Pause or a newer step has
+            // already done so.
+            if (ReferenceEquals(_speechCts, cts))
             {
-                _loadCts = null;
+                _speechCts = null;
                 cts.Dispose();
             }
         }
     }
 
-    /// <summary>
-    /// Cancels the running step and ends playback, recording and recognition; an interrupted round
-    /// goes back to Ready.
-    /// </summary>
-    public void Pause()
+    private void CancelSpeech()
     {
-        IsPaused = true;
-        _loadCts?.Cancel();
-        _loadCts?.Dispose();
-        _loadCts = null;
+        _speechCts?.Cancel();
+        _speechCts?.Dispose();
+        _speechCts = null;
+    }
+
+    /// <summary>
+    /// Also ends playback, recording and recognition; an interrupted round goes back to Ready.
+    /// </summary>
+    public override void Pause()
+    {
+        base.Pause();
+        CancelSpeech();
         playback.Stop();
         recording.Cancel();
         recognition.Cancel();
@@ -232,29 +217,5 @@ public sealed partial class JallenixTalkViewModel(
         {
             State = SpeakingGameState.Ready;
         }
-    }
-
-    /// <summary>
-    /// Starts afresh after Stop, loads again when a pause cut a load short, and otherwise keeps
-    /// the round.
-    /// </summary>
-    public Task ResumeAsync()
-    {
-        if (!_initialized)
-        {
-            return StartAsync();
-        }
-
-        IsPaused = false;
-        return State is SpeakingGameState.LoadingItem or SpeakingGameState.PreparingReference ? RunAsync(LoadItemAsync) : Task.CompletedTask;
-    }
-
-    public void Stop()
-    {
-        Pause();
-        _initialized = false;
-        _round = null;
-        Item = null;
-        Result = null;
     }
 }
