@@ -78,7 +78,7 @@ public static class ServiceCollectionExtensions
         // registration throws UriFormatException.
         services.AddSingleton(new HttpClient { BaseAddress = new Uri(openSubtitlesConfig.BaseUrl) });
         services.AddSingleton<Jallenix.Interface.Content.ISubtitleSourceService, OpenSubtitlesService>();
-        services.AddSingleton(new QuestPracticePacing(OptionalStep: 5, MaximumOptionalItems: 20));
+        services.AddSingleton(new QuestPracticePacing(GlobalWindowSize: 5, IntroductionMasteryPercent: 20));
         services.AddSingleton<IContentDatabaseService, ContentDatabaseService>();
         services.AddSingleton<LearnerDatabaseProvisioner>();
         // The concrete type is registered once and both interfaces below forward to it, so
