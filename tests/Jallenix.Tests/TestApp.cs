@@ -8,14 +8,14 @@ namespace Jallenix.Tests;
 /// <summary>
 /// The app as MauiProgram composes it, with the device stand-in on a temporary device folder.
 /// Settings override the app's settings by their configuration keys, as its environment variables
-/// do.
+/// do; configure adds a test's own services, such as a clock it moves by hand, after the stand-in.
 /// </summary>
 internal sealed class TestApp : IDisposable
 {
     private static readonly object SettingsGate = new();
     private readonly Microsoft.Maui.Hosting.MauiApp _app;
 
-    public TestApp(IReadOnlyDictionary<string, string>? settings = null)
+    public TestApp(IReadOnlyDictionary<string, string>? settings = null, Action<IServiceCollection>? configure = null)
     {
         DeviceDirectory = Directory.CreateTempSubdirectory("jallenix-device-").FullName;
         Microsoft.Maui.Hosting.MauiAppBuilder builder;
@@ -31,6 +31,7 @@ internal sealed class TestApp : IDisposable
         }
 
         builder.Services.AddDeviceStandIn(DeviceDirectory);
+        configure?.Invoke(builder.Services);
         Registrations = [.. builder.Services];
         _app = builder.Build();
     }
