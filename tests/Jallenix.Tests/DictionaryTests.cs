@@ -1,42 +1,35 @@
 using Jallenix.Common.Configuration;
-using Jallenix.Data.Dictionary;
-using Jallenix.Data.Games;
 using Jallenix.Database;
 using Jallenix.DeviceStandIn;
-using Jallenix.Dictionary;
+using Jallenix.Interface.Data.Dictionary;
+using Jallenix.Interface.Data.Games;
+using Jallenix.Interface.Database;
+using Jallenix.Interface.Dictionary;
+using Jallenix.Interface.Platform.Storage;
 using Jallenix.Models.Content;
 using Jallenix.Models.Games;
-using Jallenix.Platforms.Maui.Content;
 using Jallenix.Platforms.Maui.Pronunciation;
-using Jallenix.Platforms.Maui.Storage;
 using Jallenix.Queries;
 using Jallenix.ViewModels.Dictionary;
 using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Jallenix.Tests;
 
 public sealed class DictionaryTests : IDisposable
 {
-    private readonly string _device = Directory.CreateTempSubdirectory("jallenix-dictionary-").FullName;
-    private readonly MauiApplicationStorage _storage;
-    private readonly ContentDatabaseService _database;
-    private readonly SqliteGraphemeRepository _graphemes;
-    private readonly SqliteLexemeRepository _lexemes;
+    private readonly TestApp _app = new();
 
-    public DictionaryTests() => (_storage, _database, _graphemes, _lexemes) = Compose();
+    public void Dispose() => _app.Dispose();
 
-    public void Dispose() => Directory.Delete(_device, recursive: true);
+    private ILexemeRepository Lexemes => _app.Get<ILexemeRepository>();
 
-    private string InstalledContent => Path.Combine(_storage.AppDataDirectory, "JallenixQuest.Content.ja.db");
+    private string InstalledContent => Path.Combine(_app.Get<IApplicationStorage>().AppDataDirectory, "JallenixQuest.Content.ja.db");
 
     [Fact]
     public async Task SearchListsWritingSystemsFindsWordsAndKanjiByMeaningAndOpensThem()
     {
-        var config = new SearchPresentationConfig();
-        var search = new SearchViewModel(
-            new DictionarySearchService(_lexemes, _graphemes, NullLogger<DictionarySearchService>.Instance),
-            config, NullLogger<SearchViewModel>.Instance);
+        var config = _app.Get<SearchPresentationConfig>();
+        var search = _app.Get<SearchViewModel>();
         var opened = new List<SearchNavigationRequestedEventArgs>();
         search.NavigationRequested += (_, request) => opened.Add(request);
 
@@ -72,7 +65,7 @@ public sealed class DictionaryTests : IDisposable
     [Fact]
     public async Task SearchRanksByMatchThenCommonThenOrderAndMergesAWordWithItsKanji()
     {
-        var service = new DictionarySearchService(_lexemes, _graphemes, NullLogger<DictionarySearchService>.Instance);
+        var service = _app.Get<IDictionarySearchService>();
 
         // "one" starts with the text; the rest contain it, common words before the uncommon
         // spelling 友だち and the kanji that are no word of their own.
@@ -89,13 +82,8 @@ public sealed class DictionaryTests : IDisposable
     [Fact]
     public async Task WordDetailsShowReadingSensesAndKanjiWithImagesOrTheirMessages()
     {
-        // The quests holding the word come with the quest service (quest issue); without one the
-        // quest list stays empty and the word stays.
-        var voices = new StandInTextToSpeechEngine();
-        var details = new WordDetailsViewModel(
-            _lexemes,
-            new MauiPronunciationService(voices, new PronunciationConfig { LanguageCode = "ja", PreferredRegionCode = "JP" }, NullLogger<MauiPronunciationService>.Instance),
-            NullLogger<WordDetailsViewModel>.Instance, null!, new PackagedContentImageCatalog(_storage));
+        var voices = (StandInTextToSpeechEngine)_app.Get<ITextToSpeechEngine>();
+        var details = _app.Get<WordDetailsViewModel>();
 
         await details.LoadAsync("ja:lexeme:yama ", default);
         Assert.Null(details.ErrorMessage);
@@ -106,6 +94,7 @@ public sealed class DictionaryTests : IDisposable
         var kanji = Assert.Single(details.Graphemes);
         Assert.Equal(("山", "mountain"), (kanji.Text, kanji.MeaningsSummary));
         Assert.True(File.Exists(Assert.Single(kanji.MnemonicImages)));
+        Assert.Equal(["ja:quest:everyday-words"], details.InstalledQuests.Quests.Select(quest => quest.StableKey));
         await details.PlayPronunciationCommand.ExecuteAsync(null);
         Assert.Equal(("やま", "ja-JP"), (Assert.Single(voices.Spoken).Text, voices.Spoken.Single().Locale.Id));
 
@@ -118,7 +107,7 @@ public sealed class DictionaryTests : IDisposable
     [Fact]
     public async Task KanjiDetailsShowMeaningsGroupedReadingsAndComponents()
     {
-        var details = new GraphemeDetailsViewModel(_graphemes, NullLogger<GraphemeDetailsViewModel>.Instance);
+        var details = _app.Get<GraphemeDetailsViewModel>();
 
         await details.LoadAsync("ja:grapheme:660e", default);
         var kanji = details.Grapheme!;
@@ -140,7 +129,7 @@ public sealed class DictionaryTests : IDisposable
     [Fact]
     public async Task GameContentGivesItemsByKeyAndCompatibleDistractors()
     {
-        var learner = new LearnerDatabaseService(new LearnerDatabaseProvisioner(), new LearnerConfig(), _storage);
+        var learner = _app.Get<LearnerDatabaseService>();
         await learner.InitializeAsync(default);
         await using (var connection = learner.CreateWritableConnection())
         {
@@ -154,7 +143,7 @@ public sealed class DictionaryTests : IDisposable
                 await insert.ExecuteNonQueryAsync();
             }
         }
-        var content = new SqliteDistractorContentRepository(_database, new AppConfig(), learner);
+        var content = _app.Get<IDistractorContentRepository>();
 
         var items = await content.GetItemsAsync(["ja:lexeme:inu", "user:ja:phrase:1", "ja:phrase:travel:hello", "ja:grapheme:72ac", "ja:lexeme:inu", "ja:lexeme:nothing"], default);
         Assert.Equal(
@@ -179,59 +168,43 @@ public sealed class DictionaryTests : IDisposable
     [Fact]
     public async Task AWordWithoutLearnerLanguageGlossesShowsItsSearchMeaningsAsOneSense()
     {
-        await _database.InitializeAsync(default);
+        await _app.Get<IContentDatabaseService>().InitializeAsync(default);
         Execute("DELETE FROM SenseGloss WHERE SenseId IN (SELECT s.Id FROM Sense s JOIN ContentItem ci ON ci.Id = s.LexemeId WHERE ci.StableKey = 'ja:lexeme:gin');");
 
-        var word = await _lexemes.GetWordDetailsAsync("ja:lexeme:gin", default);
+        var word = await Lexemes.GetWordDetailsAsync("ja:lexeme:gin", default);
         var sense = Assert.Single(word!.Senses);
         Assert.Equal(0, sense.Id);
         Assert.Equal(["silver", "silver (colour)"], sense.Glosses);
-        Assert.Equal(["ja:lexeme:inu"], (await _lexemes.GetGlossesAsync(["ja:lexeme:gin", "ja:lexeme:inu"], default)).Keys);
+        Assert.Equal(["ja:lexeme:inu"], (await Lexemes.GetGlossesAsync(["ja:lexeme:gin", "ja:lexeme:inu"], default)).Keys);
     }
 
     [Fact]
     public async Task ResolvesWrittenFormsAndReadingsToWordKeys()
     {
-        var plain = await _lexemes.ResolveStableKeysAsync(["犬", "ぎん", "犬", "ない"], default);
+        var plain = await Lexemes.ResolveStableKeysAsync(["犬", "ぎん", "犬", "ない"], default);
         Assert.Equal([("ぎん", "ja:lexeme:gin"), ("犬", "ja:lexeme:inu")], plain.Select(pair => (pair.Key, pair.Value)).Order());
-        var contextual = await _lexemes.ResolveStableKeysAsync([new LexemeResolutionRequest("たべる", TextTokenCategory.Verb)], default);
+        var contextual = await Lexemes.ResolveStableKeysAsync([new LexemeResolutionRequest("たべる", TextTokenCategory.Verb)], default);
         Assert.Equal("ja:lexeme:taberu", contextual["たべる"]);
     }
 
     [Fact]
     public async Task InstalledContentIsReplacedOnlyWhenThePackagedVersionDiffers()
     {
-        await _database.InitializeAsync(default);
+        await _app.Get<IContentDatabaseService>().InitializeAsync(default);
         Execute("DELETE FROM SenseGloss;");
-        await Compose().Database.InitializeAsync(default);
+        await NewContentDatabase(_app.Get<ContentDatabaseConfig>()).InitializeAsync(default);
         Assert.Equal(0L, Scalar("SELECT COUNT(*) FROM SenseGloss;"));
 
         Execute("UPDATE DatabaseMetadata SET Value = 'old' WHERE Key = 'ContentVersion';");
-        await Compose().Database.InitializeAsync(default);
+        await NewContentDatabase(_app.Get<ContentDatabaseConfig>()).InitializeAsync(default);
         Assert.NotEqual(0L, Scalar("SELECT COUNT(*) FROM SenseGloss;"));
         Assert.NotEqual("old", Scalar("SELECT Value FROM DatabaseMetadata WHERE Key = 'ContentVersion';"));
 
         await Assert.ThrowsAsync<InvalidOperationException>(
-            () => new ContentDatabaseService(new ContentDatabaseConfig(), _storage).InitializeAsync(default));
+            () => NewContentDatabase(new ContentDatabaseConfig()).InitializeAsync(default));
     }
 
-    /// <summary>
-    /// The content services as the app composes them, on the device stand-in.
-    /// </summary>
-    private (MauiApplicationStorage Storage, ContentDatabaseService Database, SqliteGraphemeRepository Graphemes, SqliteLexemeRepository Lexemes) Compose()
-    {
-        var storage = new MauiApplicationStorage(new StandInFileSystem(_device, Path.Combine(AppContext.BaseDirectory, "Resources", "Raw")));
-        var database = new ContentDatabaseService(new ContentDatabaseConfig
-        {
-            CorePackagedAssetName = "JallenixQuest.Core.db",
-            InstalledCoreFileName = "JallenixQuest.Core.db",
-            LanguageContentPackagedAssetName = "JallenixQuest.Content.ja.db",
-            InstalledLanguageContentFileName = "JallenixQuest.Content.ja.db",
-        }, storage);
-        var appConfig = new AppConfig();
-        var graphemes = new SqliteGraphemeRepository(database, appConfig);
-        return (storage, database, graphemes, new SqliteLexemeRepository(database, appConfig, graphemes));
-    }
+    private ContentDatabaseService NewContentDatabase(ContentDatabaseConfig config) => new(config, _app.Get<IApplicationStorage>());
 
     private object? Scalar(string sql)
     {

@@ -1,44 +1,38 @@
 using Jallenix.Common.Configuration;
-using Jallenix.Data.Learning;
-using Jallenix.Data.Quests;
 using Jallenix.Database;
-using Jallenix.DeviceStandIn;
+using Jallenix.Interface.Data.Learning;
+using Jallenix.Interface.Data.Quests;
 using Jallenix.Interface.Learning;
-using Jallenix.Learning;
+using Jallenix.Interface.Platform.Storage;
 using Jallenix.Models.Learning;
-using Jallenix.Models.Quests;
-using Jallenix.Platforms.Maui.Storage;
 using Jallenix.ViewModels.Profile;
 using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Jallenix.Tests;
 
 public sealed class LearnerTests : IDisposable
 {
-    private static readonly LearnerConfig Config = new() { TargetLanguageCode = "ja", ExplanationLanguageCode = "en" };
     private static readonly LearningItemReference A = new("ja:a"), B = new("ja:b"), C = new("ja:c");
 
-    private readonly string _dir = Directory.CreateTempSubdirectory("jallenix-learner-").FullName;
-    private readonly LearnerDatabaseService _database;
-    private readonly SqliteLearnerProgressRepository _progress;
-    private readonly CurrentLearnerService _learner;
     private readonly List<string> _calls = [];
-    private readonly LearningService _learning;
+    private readonly TestApp _app;
+    private readonly LearnerDatabaseService _database;
+    private readonly ILearnerProgressRepository _progress;
+    private readonly ICurrentLearnerService _learner;
+    private readonly ILearningService _learning;
 
     public LearnerTests()
     {
-        _database = NewDatabase();
-        _progress = new(_database);
-        _learner = new(new SqliteLearnerProfileRepository(_database, Config));
-        _learning = new(_progress, [new Handler(_calls)], [new Handler(_calls)], TimeProvider.System);
+        _app = new TestApp(configure: services => services
+            .AddSingleton<ILearningEvidenceCommittedHandler>(new Handler(_calls))
+            .AddSingleton<ILearningResultCommittedHandler>(new Handler(_calls)));
+        _database = _app.Get<LearnerDatabaseService>();
+        _progress = _app.Get<ILearnerProgressRepository>();
+        _learner = _app.Get<ICurrentLearnerService>();
+        _learning = _app.Get<ILearningService>();
     }
 
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_dir, recursive: true);
-    }
+    public void Dispose() => _app.Dispose();
 
     [Fact]
     public async Task RecordResultSavesProgressAndConfusionsThenCallsEvidenceAndResultHandlers()
@@ -89,7 +83,7 @@ public sealed class LearnerTests : IDisposable
     {
         var id = (await _learner.GetCurrentAsync(default)).Id;
         await _learning.RecordResultAsync(new(id, A, SkillCodes.Reading, false, B, [B], 0), default);
-        var profile = new UserProfileViewModel(null!, null!, _progress, _learner, NullLogger<UserProfileViewModel>.Instance);
+        var profile = _app.Get<UserProfileViewModel>();
 
         Assert.True(await profile.ClearLearnedDistractorsAsync());
 
@@ -98,26 +92,38 @@ public sealed class LearnerTests : IDisposable
     }
 
     [Fact]
-    public async Task RestoringABackupBringsItsProgressBack()
+    public async Task TheProfileExportsABackupAndRestoresItOrShowsWhyItCannot()
     {
         var id = (await _learner.GetCurrentAsync(default)).Id;
-        await _learning.RecordResultAsync(new(id, A, SkillCodes.Reading, true, null, [], 20), default);
-        var backup = Path.Combine(_dir, "cache", "backup.db");
-        await _database.CreateBackupAsync(backup, default);
+        var profile = _app.Get<UserProfileViewModel>();
+        var picked = Path.Combine(Directory.CreateDirectory(Path.Combine(_app.DeviceDirectory, "inbox")).FullName, "backup.db");
         await _learning.RecordResultAsync(new(id, A, SkillCodes.Reading, true, null, [], 20), default);
 
-        await _database.RestoreAsync(backup, default);
+        await profile.ExportBackupCommand.ExecuteAsync(null);
+        Assert.Equal("Learner backup exported.", profile.StatusMessage);
+        await _learning.RecordResultAsync(new(id, A, SkillCodes.Reading, true, null, [], 20), default);
+        File.Move(Assert.Single(Directory.GetFiles(Path.Combine(_app.DeviceDirectory, "outbox"), "*.db")), picked);
 
+        Assert.True(await profile.RestoreBackupAsync());
+        Assert.Equal("Learner backup restored.", profile.StatusMessage);
         Assert.Equal(20m, (await _progress.GetProgressAsync(id, A, SkillCodes.Reading, default))!.MasteryPercent);
+
+        await File.WriteAllTextAsync(picked, "not a database at all, just some text that is long enough to fill a header");
+        Assert.False(await profile.RestoreBackupAsync());
+        Assert.Equal(("The chosen file is not a valid learner backup.", true), (profile.StatusMessage, profile.HasError));
+
+        File.Delete(picked);
+        Assert.False(await profile.RestoreBackupAsync());
+        Assert.Equal((null, false), (profile.StatusMessage, profile.HasError));
     }
 
     [Fact]
     public async Task RestoreRefusesFilesThatAreNotLearnerBackupsAndKeepsTheLiveDatabase()
     {
         var id = (await _learner.GetCurrentAsync(default)).Id;
-        var text = Path.Combine(_dir, "notes.txt");
+        var text = Path.Combine(_app.DeviceDirectory, "notes.txt");
         await File.WriteAllTextAsync(text, "not a database at all, just some text that is long enough to fill a header");
-        var other = Path.Combine(_dir, "other.db");
+        var other = Path.Combine(_app.DeviceDirectory, "other.db");
         await using (var connection = new SqliteConnection($"Data Source={other};Pooling=False"))
         {
             await connection.OpenAsync();
@@ -151,7 +157,7 @@ public sealed class LearnerTests : IDisposable
     {
         var id = (await _learner.GetCurrentAsync(default)).Id;
         await _learning.RecordResultAsync(new(id, A, SkillCodes.Reading, true, null, [], 20), default);
-        var quests = new SqliteLearnerQuestRepository(_database);
+        var quests = _app.Get<ILearnerQuestRepository>();
         LearningItemProgress Zero(LearningItemReference item) => new(id, item, SkillCodes.Reading, 0, 0, 0, null, null, null);
 
         await quests.UpsertWithIntroductionsAsync(new(id, "quest:one", "reading-only", true), [Zero(A), Zero(B)], default);
@@ -163,7 +169,7 @@ public sealed class LearnerTests : IDisposable
     }
 
     private LearnerDatabaseService NewDatabase() =>
-        new(new LearnerDatabaseProvisioner(), Config, new MauiApplicationStorage(new StandInFileSystem(_dir, _dir)));
+        new(new LearnerDatabaseProvisioner(), _app.Get<LearnerConfig>(), _app.Get<IApplicationStorage>());
 
     private sealed class Handler(List<string> calls) : ILearningEvidenceCommittedHandler, ILearningResultCommittedHandler
     {

@@ -1,41 +1,35 @@
 using Jallenix.Common.Configuration;
-using Jallenix.DependencyInjection.Maui;
 using Jallenix.DeviceStandIn;
+using Jallenix.Interface.Content;
 using Jallenix.Interface.Platform.Preferences;
 using Jallenix.Interface.Platform.Pronunciation;
-using Jallenix.Platforms.Maui.Content;
+using Jallenix.Interface.Platform.Storage;
 using Jallenix.Platforms.Maui.Pronunciation;
-using Jallenix.Platforms.Maui.Storage;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Jallenix.Tests;
 
-public sealed class PlatformTests : IDisposable
+public class PlatformTests
 {
-    private readonly string _deviceDirectory = Directory.CreateTempSubdirectory("jallenix-platform-").FullName;
-
-    public void Dispose() => Directory.Delete(_deviceDirectory, recursive: true);
-
     [Fact]
     public async Task PronunciationSpeaksWithTheConfiguredLanguagesVoice()
     {
-        using var device = CreateDevice("ja");
+        using var app = new TestApp();
 
-        Assert.Equal(PronunciationSpeakResult.Success, await device.GetRequiredService<IPronunciationService>().SpeakAsync("みず"));
-        var engine = (StandInTextToSpeechEngine)device.GetRequiredService<ITextToSpeechEngine>();
+        Assert.Equal(PronunciationSpeakResult.Success, await app.Get<IPronunciationService>().SpeakAsync("みず"));
+        var engine = (StandInTextToSpeechEngine)app.Get<ITextToSpeechEngine>();
         Assert.Equal([("みず", new PronunciationLocale("ja", "JP", "Japanese", "ja-JP"))], engine.Spoken);
     }
 
     [Fact]
     public async Task PronunciationReportsAMissingVoiceAndAFailingEngineWithoutThrowing()
     {
-        using var device = CreateDevice("ko");
-        var pronunciation = device.GetRequiredService<IPronunciationService>();
+        using var app = new TestApp(configure: services => services.AddSingleton(new PronunciationConfig { LanguageCode = "ko", PreferredRegionCode = "JP" }));
+        var pronunciation = app.Get<IPronunciationService>();
 
         Assert.Equal(PronunciationSpeakResult.NoMatchingVoice, await pronunciation.SpeakAsync("물"));
         Assert.False(await pronunciation.IsAvailableAsync());
-        Assert.Empty(((StandInTextToSpeechEngine)device.GetRequiredService<ITextToSpeechEngine>()).Spoken);
+        Assert.Empty(((StandInTextToSpeechEngine)app.Get<ITextToSpeechEngine>()).Spoken);
 
         // The region-tagged voice is preferred over the first voice of the language.
         var failing = new FailingEngine();
@@ -47,8 +41,8 @@ public sealed class PlatformTests : IDisposable
     [Fact]
     public void GamePreferencesRaiseTheChangeEventOnlyWhenAPracticeFlagChanges()
     {
-        using var device = CreateDevice("ja");
-        var preferences = device.GetRequiredService<IGamePreferences>();
+        using var app = new TestApp();
+        var preferences = app.Get<IGamePreferences>();
         var raised = 0;
         preferences.PracticeSkillsChanged += (_, _) => raised++;
 
@@ -65,34 +59,16 @@ public sealed class PlatformTests : IDisposable
     [Fact]
     public async Task PackagedImagesAreCopiedIntoAppDataAndKeysWithoutAnImageAreLeftOut()
     {
-        var package = Directory.CreateDirectory(Path.Combine(_deviceDirectory, "package", "ContentImages"));
-        await File.WriteAllTextAsync(Path.Combine(package.FullName, "index.txt"), "ja_grapheme_6c34.png\n");
-        await File.WriteAllBytesAsync(Path.Combine(package.FullName, "ja_grapheme_6c34.png"), [137, 80, 78, 71]);
-        var storage = new MauiApplicationStorage(new StandInFileSystem(_deviceDirectory, package.Parent!.FullName));
+        using var app = new TestApp();
 
-        var images = await new PackagedContentImageCatalog(storage).GetImagesAsync(["ja:grapheme:6c34", "ja:grapheme:706b"], default);
+        var images = await app.Get<IContentImageCatalog>().GetImagesAsync(["ja:grapheme:5c71", "ja:grapheme:706b"], default);
 
-        var image = Assert.Single(Assert.Single(images, entry => entry.Key == "ja:grapheme:6c34").Value);
+        var image = Assert.Single(Assert.Single(images, entry => entry.Key == "ja:grapheme:5c71").Value);
         Assert.Single(images);
         Assert.Equal(("image/png", "flashcardimage"), (image.MimeType, image.RoleCode));
-        Assert.StartsWith(storage.AppDataDirectory, image.RelativePath);
-        Assert.Equal([137, 80, 78, 71], await File.ReadAllBytesAsync(image.RelativePath));
+        Assert.StartsWith(app.Get<IApplicationStorage>().AppDataDirectory, image.RelativePath);
+        Assert.Equal(await File.ReadAllBytesAsync(Path.Combine(AppContext.BaseDirectory, "Resources", "Raw", "ContentImages", "ja_grapheme_5c71.png")), await File.ReadAllBytesAsync(image.RelativePath));
     }
-
-    [Fact]
-    public async Task RestoreWithNothingPickedReturnsFalse()
-    {
-        using var device = CreateDevice("ja");
-        var restorer = new MauiLearnerBackupRestorer(backupService: null!, device.GetRequiredService<Microsoft.Maui.Storage.IFileSystem>(), device.GetRequiredService<Microsoft.Maui.Storage.IFilePicker>());
-
-        Assert.False(await restorer.RestoreAsync(default));
-    }
-
-    private ServiceProvider CreateDevice(string languageCode) => new ServiceCollection()
-        .AddLogging()
-        .AddJallenixMaui(new PronunciationConfig { LanguageCode = languageCode, PreferredRegionCode = "JP" })
-        .AddDeviceStandIn(_deviceDirectory)
-        .BuildServiceProvider();
 
     private sealed class FailingEngine : ITextToSpeechEngine
     {
