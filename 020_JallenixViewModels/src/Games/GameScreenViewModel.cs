@@ -132,18 +132,29 @@ public abstract partial class GameScreenViewModel(
     }
 
     /// <summary>
-    /// The skills to practise, or null after showing that none is turned on.
+    /// The next round: from the next targets when playing targets, else for the skills the
+    /// preferences turn on; null after showing why there is none.
     /// </summary>
-    protected IReadOnlyCollection<string>? SkillsOrEmpty(IGamePreferences preferences)
+    protected async Task<TRound?> CreateRoundAsync<TRound>(
+        IGamePreferences preferences,
+        Func<IReadOnlyCollection<string>, Task<TRound?>> forSkills,
+        Func<Queue<GameTestTarget>, Task<TRound?>> forTargets)
+        where TRound : class
     {
         var skills = PracticeSkills(preferences);
-        if (skills.Count == 0)
+        if (Targets is null && skills.Count == 0)
         {
             ShowEmpty("Turn on Reading or Listening in the game settings to play.");
             return null;
         }
 
-        return skills;
+        var round = Targets is null ? await forSkills(skills) : Targets.Count == 0 ? null : await forTargets(Targets);
+        if (round is null)
+        {
+            ShowEmpty();
+        }
+
+        return round;
     }
 
     private async Task LoadAsync(Func<CancellationToken, Task> load)

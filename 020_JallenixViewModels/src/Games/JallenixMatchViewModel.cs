@@ -47,26 +47,17 @@ public sealed partial class JallenixMatchViewModel(
     protected override async Task LoadRoundAsync(CancellationToken cancellationToken)
     {
         var english = preferences.EnglishAnswersOnly;
-        JallenixMatchRound? round;
-        if (Targets is null)
+        if (await CreateRoundAsync<JallenixMatchRound>(
+                preferences,
+                skills => game.CreateRoundAsync(LearnerProfileId, skills, english, cancellationToken),
+                // One round takes every target.
+                targets =>
+                {
+                    GameTestTarget[] all = [.. targets];
+                    targets.Clear();
+                    return game.CreateRoundAsync(LearnerProfileId, all, english, cancellationToken);
+                }) is not { } round)
         {
-            if (SkillsOrEmpty(preferences) is not { } skills)
-            {
-                return;
-            }
-
-            round = await game.CreateRoundAsync(LearnerProfileId, skills, english, cancellationToken);
-        }
-        else
-        {
-            // One round takes every target.
-            round = Targets.Count == 0 ? null : await game.CreateRoundAsync(LearnerProfileId, [.. Targets], english, cancellationToken);
-            Targets.Clear();
-        }
-
-        if (round is null)
-        {
-            ShowEmpty();
             return;
         }
 

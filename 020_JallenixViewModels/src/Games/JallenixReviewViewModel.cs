@@ -50,24 +50,11 @@ public sealed partial class JallenixReviewViewModel(
     protected override async Task LoadRoundAsync(CancellationToken cancellationToken)
     {
         var english = preferences.EnglishAnswersOnly;
-        JallenixReviewRound? round;
-        if (Targets is null)
+        if (await CreateRoundAsync<JallenixReviewRound>(
+                preferences,
+                skills => game.CreateRoundAsync(LearnerProfileId, skills, english, cancellationToken),
+                targets => game.CreateRoundAsync(LearnerProfileId, targets.Dequeue(), english, cancellationToken)) is not { } round)
         {
-            if (SkillsOrEmpty(preferences) is not { } skills)
-            {
-                return;
-            }
-
-            round = await game.CreateRoundAsync(LearnerProfileId, skills, english, cancellationToken);
-        }
-        else
-        {
-            round = Targets.Count == 0 ? null : await game.CreateRoundAsync(LearnerProfileId, Targets.Dequeue(), english, cancellationToken);
-        }
-
-        if (round is null)
-        {
-            ShowEmpty();
             return;
         }
 
