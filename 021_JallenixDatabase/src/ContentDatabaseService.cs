@@ -2,7 +2,6 @@ using System.Data;
 using Jallenix.Common.Configuration;
 using Jallenix.Interface.Database;
 using Jallenix.Interface.Platform.Storage;
-using Jallenix.Queries;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 
@@ -35,8 +34,8 @@ public sealed class ContentDatabaseService(
             if (new[] { config.CorePackagedAssetName, config.LanguageContentPackagedAssetName, config.InstalledCoreFileName, config.InstalledLanguageContentFileName }.Any(string.IsNullOrWhiteSpace))
                 throw new InvalidOperationException("ContentDatabaseConfig must name the packaged and installed content databases.");
             Directory.CreateDirectory(storage.AppDataDirectory);
-            await InstallAsync(config.CorePackagedAssetName, config.InstalledCoreFileName, cancellationToken);
-            await InstallAsync(config.LanguageContentPackagedAssetName, config.InstalledLanguageContentFileName, cancellationToken);
+            await PackagedDatabase.InstallAsync(storage, config.CorePackagedAssetName, InstalledPath(config.InstalledCoreFileName), logger, cancellationToken);
+            await PackagedDatabase.InstallAsync(storage, config.LanguageContentPackagedAssetName, InstalledPath(config.InstalledLanguageContentFileName), logger, cancellationToken);
             _initialized = true;
         }
         finally
@@ -51,7 +50,7 @@ public sealed class ContentDatabaseService(
     /// </summary>
     public SqliteConnection CreateReadOnlyLanguageContentConnection()
     {
-        var connection = new SqliteConnection(ReadOnly(InstalledPath(config.InstalledLanguageContentFileName)));
+        var connection = new SqliteConnection(PackagedDatabase.ReadOnly(InstalledPath(config.InstalledLanguageContentFileName)));
         connection.StateChange += (_, change) =>
         {
             if (change.CurrentState != ConnectionState.Open) return;
@@ -64,43 +63,4 @@ public sealed class ContentDatabaseService(
     }
 
     private string InstalledPath(string fileName) => Path.Combine(storage.AppDataDirectory, fileName);
-
-    // Unpooled, so that no ATTACH outlives its connection and no handle holds a replaced file.
-    private static string ReadOnly(string path) =>
-        new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString();
-
-    /// <summary>
-    /// Copies the packaged file beside the installed one and moves it into place unless the
-    /// installed copy already has the same content version.
-    /// </summary>
-    private async Task InstallAsync(string packagedName, string installedName, CancellationToken cancellationToken)
-    {
-        var installedPath = InstalledPath(installedName);
-        var temporaryPath = installedPath + ".tmp";
-        try
-        {
-            await using (var package = await storage.OpenPackagedFileAsync(packagedName, cancellationToken)
-                ?? throw new FileNotFoundException("The app package holds no such content database.", packagedName))
-            await using (var file = File.Create(temporaryPath))
-                await package.CopyToAsync(file, cancellationToken);
-            var packagedVersion = await ReadVersionAsync(temporaryPath, cancellationToken);
-            if (File.Exists(installedPath) && await ReadVersionAsync(installedPath, cancellationToken) == packagedVersion)
-                return;
-            File.Move(temporaryPath, installedPath, overwrite: true);
-            logger?.LogInformation("Installed content database {FileName} version {Version}.", installedName, packagedVersion);
-        }
-        finally
-        {
-            File.Delete(temporaryPath);
-        }
-    }
-
-    private static async Task<string?> ReadVersionAsync(string path, CancellationToken cancellationToken)
-    {
-        await using var connection = new SqliteConnection(ReadOnly(path));
-        await connection.OpenAsync(cancellationToken);
-        await using var command = connection.CreateCommand();
-        command.CommandText = Query.ContentDatabaseVersion;
-        return await command.ExecuteScalarAsync(cancellationToken) as string;
-    }
 }

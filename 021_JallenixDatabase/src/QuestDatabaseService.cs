@@ -1,7 +1,6 @@
 using Jallenix.Common.Configuration;
 using Jallenix.Interface.Database;
 using Jallenix.Interface.Platform.Storage;
-using Jallenix.Queries;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 
@@ -30,43 +29,18 @@ public sealed class QuestDatabaseService(
     {
         if (_initialized) return;
         await _gate.WaitAsync(cancellationToken);
-        var temporaryPath = InstalledPath + ".tmp";
         try
         {
             if (_initialized) return;
             Directory.CreateDirectory(storage.AppDataDirectory);
-            await using (var package = await storage.OpenPackagedFileAsync(config.PackagedAssetName, cancellationToken)
-                ?? throw new FileNotFoundException("The app package holds no quest database.", config.PackagedAssetName))
-            await using (var file = File.Create(temporaryPath))
-                await package.CopyToAsync(file, cancellationToken);
-            var packagedVersion = await ReadVersionAsync(temporaryPath, cancellationToken);
-            if (!File.Exists(InstalledPath) || await ReadVersionAsync(InstalledPath, cancellationToken) != packagedVersion)
-            {
-                File.Move(temporaryPath, InstalledPath, overwrite: true);
-                logger?.LogInformation("Installed quest database version {Version}.", packagedVersion);
-            }
-
+            await PackagedDatabase.InstallAsync(storage, config.PackagedAssetName, InstalledPath, logger, cancellationToken);
             _initialized = true;
         }
         finally
         {
-            File.Delete(temporaryPath);
             _gate.Release();
         }
     }
 
-    public SqliteConnection CreateReadOnlyConnection() => new(ReadOnly(InstalledPath));
-
-    // Unpooled, so that no handle holds a replaced file.
-    private static string ReadOnly(string path) =>
-        new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString();
-
-    private static async Task<string?> ReadVersionAsync(string path, CancellationToken cancellationToken)
-    {
-        await using var connection = new SqliteConnection(ReadOnly(path));
-        await connection.OpenAsync(cancellationToken);
-        await using var command = connection.CreateCommand();
-        command.CommandText = Query.ContentDatabaseVersion;
-        return await command.ExecuteScalarAsync(cancellationToken) as string;
-    }
+    public SqliteConnection CreateReadOnlyConnection() => new(PackagedDatabase.ReadOnly(InstalledPath));
 }
