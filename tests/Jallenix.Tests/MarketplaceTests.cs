@@ -1,16 +1,12 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
-using Jallenix.Data.Quests;
-using Jallenix.Database;
-using Jallenix.DeviceStandIn;
+using Jallenix.Interface.Database;
+using Jallenix.Interface.Quests;
 using Jallenix.MarketplaceFunction;
 using Jallenix.Models.Quests;
-using Jallenix.Platforms.Maui.Storage;
-using Jallenix.Quests;
 using Jallenix.ViewModels.Quests;
 using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Jallenix.Tests;
 
@@ -41,25 +37,25 @@ public sealed class MarketplaceTests : IAsyncLifetime
 {
     private readonly string _directory = Directory.CreateTempSubdirectory("jallenix-marketplace").FullName;
     private CatalogFunction _function = null!;
-    private Uri _functionUri = null!;
+    private TestApp _app = null!;
 
     public async Task InitializeAsync()
     {
         _function = await CatalogFunction.StartAsync(Path.Combine(_directory, "function"), LoopbackCertificate.Certificate);
-        _functionUri = _function.BaseUri;
+        _app = new TestApp(new Dictionary<string, string> { ["Marketplace:FunctionBaseUri"] = _function.BaseUri.ToString() });
     }
 
     public async Task DisposeAsync()
     {
+        _app.Dispose();
         await _function.DisposeAsync();
-        SqliteConnection.ClearAllPools();
         Directory.Delete(_directory, recursive: true);
     }
 
     [Fact]
     public async Task LoadShowsTheCatalogAfterTheFirstRefresh()
     {
-        var (_, _, shop) = Compose();
+        var shop = _app.Get<ShopViewModel>();
 
         await shop.LoadAsync();
 
@@ -72,7 +68,7 @@ public sealed class MarketplaceTests : IAsyncLifetime
     [Fact]
     public async Task FiltersOfferTheCatalogsLanguagesDifficultiesAndTags()
     {
-        var (_, _, shop) = Compose();
+        var shop = _app.Get<ShopViewModel>();
 
         await shop.LoadAsync();
 
@@ -88,7 +84,7 @@ public sealed class MarketplaceTests : IAsyncLifetime
     [Fact]
     public async Task SearchingByTextAndByFilterNarrowsTheCards()
     {
-        var (_, _, shop) = Compose();
+        var shop = _app.Get<ShopViewModel>();
         await shop.LoadAsync();
 
         shop.SearchText = "cafe";
@@ -108,7 +104,7 @@ public sealed class MarketplaceTests : IAsyncLifetime
     [Fact]
     public async Task LoadMorePagesThroughTheCatalog()
     {
-        var (_, _, shop) = Compose();
+        var shop = _app.Get<ShopViewModel>();
         await shop.LoadAsync();
         Assert.True(shop.HasMore);
 
@@ -123,7 +119,7 @@ public sealed class MarketplaceTests : IAsyncLifetime
     [Fact]
     public async Task RefreshInstallsTheServersNewerRevision()
     {
-        var (database, _, shop) = Compose();
+        var (database, shop) = (_app.Get<IMarketplaceDatabaseService>(), _app.Get<ShopViewModel>());
         await shop.LoadAsync();
         _function.Quests.Add(new("ja:festivals", "Seasonal Festivals", "Words for summer festivals.", "ja", "jlpt", "N4", null, 25, true, "culture"));
         _function.Publish();
@@ -138,9 +134,9 @@ public sealed class MarketplaceTests : IAsyncLifetime
     [Fact]
     public async Task WithTheServerDownTheSavedCatalogShowsAndTheScreenSaysSo()
     {
-        await Compose().Shop.LoadAsync();
+        await _app.Get<ShopViewModel>().LoadAsync();
         await _function.DisposeAsync();
-        var (_, _, shop) = Compose();
+        var shop = _app.Get<ShopViewModel>();
 
         await shop.LoadAsync();
 
@@ -152,7 +148,7 @@ public sealed class MarketplaceTests : IAsyncLifetime
     [Fact]
     public async Task SnapshotsWithAWrongHashShapeOrRevisionAreRefused()
     {
-        var (database, catalog, shop) = Compose();
+        var (database, catalog, shop) = (_app.Get<IMarketplaceDatabaseService>(), _app.Get<IMarketplaceCatalogService>(), _app.Get<ShopViewModel>());
         await shop.LoadAsync();
         _function.Publish();
         var copy = Path.Combine(_directory, "copy.db");
@@ -175,22 +171,8 @@ public sealed class MarketplaceTests : IAsyncLifetime
         await Assert.ThrowsAsync<InvalidDataException>(() => database.InstallAsync(misshapen, manifest, CancellationToken.None));
 
         Assert.Equal(1, await database.GetRevisionAsync(CancellationToken.None));
-        Assert.Empty(Directory.GetFiles(Path.Combine(_directory, "device", "appdata"), "*.download"));
+        Assert.Empty(Directory.GetFiles(Path.Combine(_app.DeviceDirectory, "appdata"), "*.download"));
         await database.InstallAsync(copy, manifest, CancellationToken.None);
         Assert.Equal(2, await database.GetRevisionAsync(CancellationToken.None));
-    }
-
-    /// <summary>
-    /// Joins the services as AddJallenixMarketplace does, on the device stand-in's app data.
-    /// </summary>
-    private (MarketplaceDatabaseService Database, MarketplaceCatalogService Catalog, ShopViewModel Shop) Compose()
-    {
-        var storage = new MauiApplicationStorage(new StandInFileSystem(Path.Combine(_directory, "device"), Path.Combine(AppContext.BaseDirectory, "Resources", "Raw")));
-        var database = new MarketplaceDatabaseService(storage);
-        var catalog = new MarketplaceCatalogService(
-            new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = _functionUri, Timeout = TimeSpan.FromMinutes(2) },
-            database,
-            TimeProvider.System);
-        return (database, catalog, new ShopViewModel(new SqliteMarketplaceRepository(database), catalog, NullLogger<ShopViewModel>.Instance));
     }
 }

@@ -1,33 +1,20 @@
 using System.Text;
-using Jallenix.Common.Configuration;
-using Jallenix.Data.Games;
-using Jallenix.Data.Learning;
-using Jallenix.Data.Quests;
-using Jallenix.Database;
 using Jallenix.DeviceStandIn;
 using Jallenix.Games;
-using Jallenix.Japanese;
+using Jallenix.Interface.Data.Learning;
 using Jallenix.Interface.Learning;
-using Jallenix.Learning;
+using Jallenix.Interface.Quests;
 using Jallenix.Models.Games;
 using Jallenix.Models.Learning;
-using Jallenix.Platforms.Maui.Storage;
-using Jallenix.Quests;
 using Jallenix.ViewModels.Games;
-using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Jallenix.Tests;
 
 public sealed class TalkTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("jallenix-talk-").FullName;
+    private readonly TestApp _app = new();
 
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_dir, recursive: true);
-    }
+    public void Dispose() => _app.Dispose();
 
     [Fact]
     public async Task SayingTheWordMatchesWithPitchAndTimingRatingsAndRaisesItsSpeakingMastery()
@@ -119,7 +106,7 @@ public sealed class TalkTests : IDisposable
     /// </summary>
     private void Say(string text, SpeechAudioData? audio)
     {
-        var microphone = Directory.CreateDirectory(Path.Combine(_dir, "microphone")).FullName;
+        var microphone = Directory.CreateDirectory(_app.Get<StandInSpeech>().MicrophoneDirectory).FullName;
         File.WriteAllText(Path.Combine(microphone, "recognized.txt"), text);
         if (audio is null)
         {
@@ -146,33 +133,12 @@ public sealed class TalkTests : IDisposable
     /// The Talk screen as the app joins it, on the device stand-in, for a learner who has activated
     /// Everyday Words with speaking; started, so its first word is ready.
     /// </summary>
-    private async Task<(JallenixTalkViewModel Talk, StandInSpeech Speech, SqliteLearnerProgressRepository Progress, Guid Id)> StartAsync()
+    private async Task<(JallenixTalkViewModel Talk, StandInSpeech Speech, ILearnerProgressRepository Progress, Guid Id)> StartAsync()
     {
-        var storage = new MauiApplicationStorage(new StandInFileSystem(_dir, Path.Combine(AppContext.BaseDirectory, "Resources", "Raw")));
-        var learnerConfig = new LearnerConfig { TargetLanguageCode = "ja", ExplanationLanguageCode = "en" };
-        var learnerDatabase = new LearnerDatabaseService(new LearnerDatabaseProvisioner(), learnerConfig, storage);
-        var progress = new SqliteLearnerProgressRepository(learnerDatabase);
-        var quests = new QuestService(new SqliteQuestRepository(new QuestDatabaseService(new QuestDatabaseConfig(), storage), learnerDatabase),
-            new SqliteLearnerQuestRepository(learnerDatabase), progress);
-        var content = new SqliteDistractorContentRepository(new ContentDatabaseService(new ContentDatabaseConfig
-        {
-            CorePackagedAssetName = "JallenixQuest.Core.db",
-            InstalledCoreFileName = "JallenixQuest.Core.db",
-            LanguageContentPackagedAssetName = "JallenixQuest.Content.ja.db",
-            InstalledLanguageContentFileName = "JallenixQuest.Content.ja.db",
-        }, storage), new AppConfig(), learnerDatabase);
-        var learner = new CurrentLearnerService(new SqliteLearnerProfileRepository(learnerDatabase, learnerConfig));
-        var id = (await learner.GetCurrentAsync(default)).Id;
-        await quests.SetSelectionAsync(id, "ja:quest:everyday-words", "reading-listening-speaking", true, default);
-
-        var game = new SpeakingGameService(
-            new PracticeItemSelector(new QuestPracticeProvider(quests, progress), TimeProvider.System, null, content),
-            content, new LearningService(progress, [], [], TimeProvider.System), new SpeakingCandidateEligibility(content));
-        var speech = new StandInSpeech(_dir);
-        var talk = new JallenixTalkViewModel(learner, game, speech, speech, speech, speech, new PronunciationAnalyzer(),
-            new JapaneseSpeechRecognitionMatcher(), new PronunciationConfig { LanguageCode = "ja", PreferredRegionCode = "JP" },
-            NullLogger<JallenixTalkViewModel>.Instance);
+        var id = (await _app.Get<ICurrentLearnerService>().GetCurrentAsync(default)).Id;
+        await _app.Get<IQuestService>().SetSelectionAsync(id, "ja:quest:everyday-words", "reading-listening-speaking", true, default);
+        var talk = _app.Get<JallenixTalkViewModel>();
         await talk.StartAsync();
-        return (talk, speech, progress, id);
+        return (talk, _app.Get<StandInSpeech>(), _app.Get<ILearnerProgressRepository>(), id);
     }
 }
