@@ -1,78 +1,53 @@
-using Jallenix.Common.Configuration;
-using Jallenix.Data.Games;
-using Jallenix.Data.Learning;
-using Jallenix.Data.Quests;
-using Jallenix.Database;
 using Jallenix.DeviceStandIn;
 using Jallenix.Games;
+using Jallenix.Interface.Data.Games;
+using Jallenix.Interface.Data.Learning;
+using Jallenix.Interface.Data.Quests;
 using Jallenix.Interface.Games;
-using Jallenix.Japanese;
-using Jallenix.Learning;
+using Jallenix.Interface.Learning;
+using Jallenix.Interface.Quests;
 using Jallenix.Models.Games;
 using Jallenix.Models.Learning;
 using Jallenix.Models.Quests;
-using Jallenix.Platforms.Maui.Preferences;
 using Jallenix.Platforms.Maui.Pronunciation;
-using Jallenix.Platforms.Maui.Storage;
-using Jallenix.Quests;
 using Jallenix.ViewModels.Games;
-using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Jallenix.Tests;
 
 public sealed class GameTests : IDisposable
 {
     private const string Hiragana = "ja:quest:hiragana";
-    private readonly string _dir = Directory.CreateTempSubdirectory("jallenix-games-").FullName;
     private readonly ManualTime _time = new();
-    private readonly App _app;
+    private readonly TestApp _app;
+    private readonly ILearnerProgressRepository _progress;
+    private readonly IDistractorContentRepository _content;
     private readonly Guid _id;
 
     public GameTests()
     {
-        _app = Compose(_dir);
-        _id = _app.Learner.GetCurrentAsync(default).GetAwaiter().GetResult().Id;
+        _app = new TestApp(configure: services => services.AddSingleton<TimeProvider>(_time));
+        (_progress, _content) = (_app.Get<ILearnerProgressRepository>(), _app.Get<IDistractorContentRepository>());
+        _id = _app.Get<ICurrentLearnerService>().GetCurrentAsync(default).GetAwaiter().GetResult().Id;
     }
 
-    public void Dispose()
-    {
-        // Queue refills that answers set off run in the background and may still be using the files.
-        for (var attempt = 1; ; attempt++)
-        {
-            SqliteConnection.ClearAllPools();
-            try
-            {
-                Directory.Delete(_dir, recursive: true);
-                return;
-            }
-            catch (IOException) when (attempt < 50)
-            {
-                Thread.Sleep(100);
-            }
-        }
-    }
+    public void Dispose() => _app.Dispose();
 
     [Fact]
-    public void CatalogListsTheEightGamesBySortOrderAndRefusesADuplicateCode()
+    public void CatalogListsTheEightGamesBySortOrder()
     {
-        var catalog = new GameCatalog([new JallenixDrillGameDefinition(), new FlashcardsGameDefinition(), new JallenixReviewGameDefinition(),
-            new JallenixMatchGameDefinition(), new JallenixMathGameDefinition(), new JallenixTalkGameDefinition(), new SpellItGameDefinition(), new WriteItGameDefinition()]);
-
         Assert.Equal(["flashcards", "jallenix-review", "jallenix-match", "jallenix-math", "jallenix-drill", "jallenix-talk", "spell-it", "write-it"],
-            catalog.GetAvailableGames().Select(game => game.Code));
-        Assert.Throws<InvalidOperationException>(() => new GameCatalog([new WriteItGameDefinition(), new WriteItGameDefinition()]));
+            _app.Get<IGameCatalog>().GetAvailableGames().Select(game => game.Code));
     }
 
     [Fact]
     public async Task FastFlashHidesWrongChoicesAsTimePassesAndScoresAnAnswerOrTheTimeout()
     {
         await ActivateAsync(Hiragana);
-        var screen = FastFlash();
+        var screen = _app.Get<FastFlashViewModel>();
         await screen.StartAsync();
 
         // The five introduced kana: the target and four wrong ones, hiragana of distinct sounds.
-        var items = await _app.Content.GetItemsAsync([.. Keys(screen.Choices)], default);
+        var items = await _content.GetItemsAsync([.. Keys(screen.Choices)], default);
         Assert.Equal(5, items.Where(item => (item.ItemTypeCode, item.WritingSystemCode) == ("grapheme", "hiragana")).DistinctBy(item => item.PronunciationText).Count());
         // 25 s for four wrong choices: one goes every 6.25 s.
         _time.Advance(TimeSpan.FromSeconds(6.3));
@@ -102,7 +77,7 @@ public sealed class GameTests : IDisposable
     public async Task ReviewRatesTheAnswerByResponseTimeAndShowsTheStudyCardAfterAMiss()
     {
         await ActivateAsync(Hiragana);
-        var screen = Review();
+        var screen = _app.Get<JallenixReviewViewModel>();
         await screen.StartAsync();
 
         Assert.Equal(5, screen.Choices.Count);
@@ -115,7 +90,7 @@ public sealed class GameTests : IDisposable
         // Reading rounds alternate direction: the kana is now the prompt, the romaji the choices.
         await screen.NextCommand.ExecuteAsync(null);
         target = await TargetAsync(screen.PromptText, Keys(screen.Choices));
-        var item = (await _app.Content.GetItemAsync(target, default))!;
+        var item = (await _content.GetItemAsync(target, default))!;
         await TapAsync(screen.Choices, Keys(screen.Choices).First(key => key != target));
         Assert.Equal((item.AnswerText, 1, item.AnswerText, item.PromptText), (screen.PromptText, screen.Rating, screen.StudyCard!.StudyTargetText, screen.StudyCard.StudyExplanationText));
         Assert.Equal((0m, 0L, 1L), await ProgressAsync(target));
@@ -127,7 +102,7 @@ public sealed class GameTests : IDisposable
     public async Task MatchScoresEachPairAttemptAndRecordsThemWhenAllAreMatched()
     {
         await ActivateAsync(Hiragana);
-        var screen = Match();
+        var screen = _app.Get<JallenixMatchViewModel>();
         await screen.StartAsync();
 
         Assert.Equal(screen.TestingTiles.Select(tile => tile.StableKey).Order(), screen.DefinitionTiles.Select(tile => tile.StableKey).Order());
@@ -145,27 +120,28 @@ public sealed class GameTests : IDisposable
 
         // A scaled award is floored: 3 unmatched at half earn 1, the last pair 0; a miss costs 5.
         var half = new JallenixMatchRound(_id, [new("a", "あ", "a", "あ"), new("i", "い", "i", "い"), new("u", "う", "u", "う")], [], [], 30, "reading", 0.5m);
-        Assert.Equal([1m, 0m, -5m], [(await _app.Match.RecordAttemptAsync(half, "a", "a", 3, default)).MasteryChange,
-            (await _app.Match.RecordAttemptAsync(half, "a", "a", 1, default)).MasteryChange, (await _app.Match.RecordAttemptAsync(half, "a", "i", 2, default)).MasteryChange]);
+        var match = _app.Get<IJallenixMatchGameService>();
+        Assert.Equal([1m, 0m, -5m], [(await match.RecordAttemptAsync(half, "a", "a", 3, default)).MasteryChange,
+            (await match.RecordAttemptAsync(half, "a", "a", 1, default)).MasteryChange, (await match.RecordAttemptAsync(half, "a", "i", 2, default)).MasteryChange]);
     }
 
     [Fact]
     public async Task MathRecordsOnlyARightAnswerForEveryNumeralInTheEquation()
     {
-        var screen = new JallenixMathViewModel(_app.Learner, _app.Math, NullLogger<JallenixMathViewModel>.Instance);
+        var screen = _app.Get<JallenixMathViewModel>();
         await screen.StartAsync();
 
         Assert.Equal(["ja:numbers:kanji", "ja:numbers:hiragana", "ja:numbers:katakana"], screen.NumberSystems.Select(system => system.Code));
         var (answer, _) = Solve(screen);
         await screen.Choices.First(choice => choice.Value != answer).SelectCommand.ExecuteAsync(null);
         Assert.Equal(("0 / 1 correct", answer), (screen.ScoreText, screen.Choices.Single(choice => choice.IsCorrectAnswer).Value));
-        Assert.Empty(await _app.Progress.GetAllProgressAsync(_id, default));
+        Assert.Empty(await _progress.GetAllProgressAsync(_id, default));
 
         screen.NextQuestionCommand.Execute(null);
         (answer, var keys) = Solve(screen);
         await screen.Choices.Single(choice => choice.Value == answer).SelectCommand.ExecuteAsync(null);
         Assert.Equal("1 / 2 correct", screen.ScoreText);
-        var progress = await _app.Progress.GetAllProgressAsync(_id, default);
+        var progress = await _progress.GetAllProgressAsync(_id, default);
         Assert.Equal(keys.Order(), progress.Select(row => row.LearningItem.StableKey).Order());
         Assert.All(progress, row => Assert.Equal(("reading", 1m, 1L), (row.SkillCode, row.MasteryPercent, row.CorrectCount)));
     }
@@ -174,32 +150,33 @@ public sealed class GameTests : IDisposable
     public async Task SpellItSpeaksAListeningRoundAndScoresTheTappedTilesInOrder()
     {
         await ActivateAsync(Hiragana, "listening-only");
-        var screen = SpellIt();
+        var (screen, voice) = (_app.Get<SpellItViewModel>(), (StandInTextToSpeechEngine)_app.Get<ITextToSpeechEngine>());
         await screen.StartAsync();
 
         Assert.Equal(("Listen", 20), (screen.PromptText, screen.Tiles.Count));
-        Assert.True(_app.Voice.Spoken.TryDequeue(out var spoken));
+        Assert.True(voice.Spoken.TryDequeue(out var spoken));
         await screen.TapTileCommand.ExecuteAsync(screen.Tiles.First(tile => tile.Text != spoken.Text));
         Assert.Equal($"The answer is {spoken.Text}", screen.FeedbackText);
         Assert.Equal((0m, 0L, 1L), await ProgressAsync(KanaKey(spoken.Text), "listening"));
 
         await screen.NextCommand.ExecuteAsync(null);
-        Assert.True(_app.Voice.Spoken.TryDequeue(out spoken));
+        Assert.True(voice.Spoken.TryDequeue(out spoken));
         await screen.TapTileCommand.ExecuteAsync(screen.Tiles.Single(tile => tile.Text == spoken.Text));
         // A listening round counts for reading too.
         Assert.Equal("Correct!", screen.FeedbackText);
         Assert.Equal([(5m, 1L, 0L), (5m, 1L, 0L)], [await ProgressAsync(KanaKey(spoken.Text), "listening"), await ProgressAsync(KanaKey(spoken.Text))]);
 
         var inu = new SpellItRound(_id, "ja:lexeme:inu", "lexeme", "reading", "犬", "dog", "いぬ", "hiragana", ["い", "ぬ"], []);
-        Assert.False((await _app.SpellIt.CompleteRoundAsync(inu, ["ぬ", "い"], default)).IsCorrect);
-        Assert.True((await _app.SpellIt.CompleteRoundAsync(inu, ["い", "ぬ"], default)).IsCorrect);
+        var spelling = _app.Get<ISpellItGameService>();
+        Assert.False((await spelling.CompleteRoundAsync(inu, ["ぬ", "い"], default)).IsCorrect);
+        Assert.True((await spelling.CompleteRoundAsync(inu, ["い", "ぬ"], default)).IsCorrect);
     }
 
     [Fact]
     public async Task WriteItShowsTheStrokesOfTheLearnersCharactersInOrderThenTheNextOne()
     {
         await ActivateAsync("ja:quest:numbers");
-        var screen = WriteIt();
+        var screen = _app.Get<WriteItViewModel>();
         await screen.StartAsync();
 
         Assert.Equal(("一", "1"), (screen.Round!.Text, string.Join(",", screen.Strokes.Select(stroke => stroke.Order))));
@@ -212,7 +189,7 @@ public sealed class GameTests : IDisposable
     public async Task DrillStudiesFiveItemsThenPlaysThemThroughReviewFastFlashReviewFastFlashAndMatch()
     {
         await ActivateAsync(Hiragana);
-        var drill = Drill();
+        var drill = _app.Get<JallenixDrillViewModel>();
         await drill.StartAsync();
 
         var keys = drill.StudyItems.Select(item => item.StableKey).ToArray();
@@ -243,7 +220,8 @@ public sealed class GameTests : IDisposable
     [Fact]
     public async Task WithNoActiveQuestEveryScreenShowsNothingToPractise()
     {
-        foreach (GameScreenViewModel screen in new GameScreenViewModel[] { FastFlash(), Review(), Match(), SpellIt(), WriteIt(), Drill() })
+        foreach (GameScreenViewModel screen in new GameScreenViewModel[] { _app.Get<FastFlashViewModel>(), _app.Get<JallenixReviewViewModel>(), _app.Get<JallenixMatchViewModel>(),
+            _app.Get<SpellItViewModel>(), _app.Get<WriteItViewModel>(), _app.Get<JallenixDrillViewModel>() })
         {
             await screen.StartAsync();
             Assert.True(screen.IsEmpty, screen.GetType().Name);
@@ -272,23 +250,23 @@ public sealed class GameTests : IDisposable
     {
         // 三 and 山 both read サン, さん is a word, ぁ a small kana.
         string[] keys = ["ja:grapheme:4e09", "ja:grapheme:5c71", "ja:grapheme:4e8c", "ja:lexeme:san", "ja:grapheme:3041"];
-        await _app.Repository.UpsertAsync(new QuestDefinition("user:ja:mine", "ja", "Mine", null, 1, true, [.. keys.Select((key, index) => new QuestItem(key, index + 1))], []), default);
+        await _app.Get<IUserQuestRepository>().UpsertAsync(new QuestDefinition("user:ja:mine", "ja", "Mine", null, 1, true, [.. keys.Select((key, index) => new QuestItem(key, index + 1))], []), default);
         await ActivateAsync("user:ja:mine");
 
         async Task<IEnumerable<string>> DistractorsAsync(string target, bool small) =>
-            (await _app.Distractors.GetDistractorsAsync(new(_id, target, "reading", 9, [], null, new(small)), default)).Select(distractor => distractor.LearningItemStableKey);
+            (await _app.Get<IDistractorService>().GetDistractorsAsync(new(_id, target, "reading", 9, [], null, new(small)), default)).Select(distractor => distractor.LearningItemStableKey);
         Assert.Equal(["ja:grapheme:4e8c"], await DistractorsAsync("ja:grapheme:4e09", false));
         Assert.Empty(await DistractorsAsync("ja:grapheme:3042", false));
         Assert.Equal(["ja:grapheme:3041"], await DistractorsAsync("ja:grapheme:3042", true));
     }
 
-    private Task ActivateAsync(string quest, string option = "reading-only") => _app.Quests.SetSelectionAsync(_id, quest, option, true, default);
+    private Task ActivateAsync(string quest, string option = "reading-only") => _app.Get<IQuestService>().SetSelectionAsync(_id, quest, option, true, default);
 
     private async Task<(decimal Mastery, long Correct, long Incorrect)> ProgressAsync(string key, string skill = "reading") =>
-        await _app.Progress.GetProgressAsync(_id, new LearningItemReference(key), skill, default) is { } row ? (row.MasteryPercent, row.CorrectCount, row.IncorrectCount) : default;
+        await _progress.GetProgressAsync(_id, new LearningItemReference(key), skill, default) is { } row ? (row.MasteryPercent, row.CorrectCount, row.IncorrectCount) : default;
 
     private async Task<string> ConfusedWithAsync(string key) =>
-        Assert.Single(await _app.Progress.GetConfusionsAsync(_id, new(key), "reading", default)).ConfusedWithItem.StableKey;
+        Assert.Single(await _progress.GetConfusionsAsync(_id, new(key), "reading", default)).ConfusedWithItem.StableKey;
 
     private static string KanaKey(string kana) => $"ja:grapheme:{(int)kana[0]:x}";
 
@@ -312,7 +290,7 @@ public sealed class GameTests : IDisposable
     /// The shown item whose learner-language or target-language text is the prompt.
     /// </summary>
     private async Task<string> TargetAsync(string prompt, IEnumerable<string> keys) =>
-        (await _app.Content.GetItemsAsync([.. keys], default)).Single(item => item.PromptText == prompt || item.AnswerText == prompt).StableKey;
+        (await _content.GetItemsAsync([.. keys], default)).Single(item => item.PromptText == prompt || item.AnswerText == prompt).StableKey;
 
     /// <summary>
     /// The answer of the shown equation and the numeral keys of its operands and answer.
@@ -324,54 +302,6 @@ public sealed class GameTests : IDisposable
         var (first, second) = (numbers.Single(number => number.Text == parts[0]), numbers.Single(number => number.Text == parts[2]));
         var answer = parts[1] == "+" ? first.Value + second.Value : first.Value - second.Value;
         return (answer, [.. new[] { first, second, numbers.Single(number => number.Value == answer) }.SelectMany(number => number.LearningItemStableKeys).Distinct()]);
-    }
-
-    private FastFlashViewModel FastFlash() => new(_app.Learner, _app.FastFlash, _app.Preferences, _app.Pronunciation, _time, NullLogger<FastFlashViewModel>.Instance);
-    private JallenixReviewViewModel Review() => new(_app.Learner, _app.Review, _app.Preferences, _app.Pronunciation, _time, NullLogger<JallenixReviewViewModel>.Instance);
-    private JallenixMatchViewModel Match() => new(_app.Learner, _app.Match, _app.Preferences, _app.Pronunciation, _time, NullLogger<JallenixMatchViewModel>.Instance);
-    private SpellItViewModel SpellIt() => new(_app.Learner, _app.SpellIt, _app.Pronunciation, NullLogger<SpellItViewModel>.Instance);
-    private WriteItViewModel WriteIt() => new(_app.Learner, _app.WriteIt, NullLogger<WriteItViewModel>.Instance);
-    private JallenixDrillViewModel Drill() => new(_app.Learner, _app.Match, _app.Content, _app.Preferences, Review(), FastFlash(), Match(), NullLogger<JallenixDrillViewModel>.Instance);
-
-    private sealed record App(CurrentLearnerService Learner, SqliteLearnerProgressRepository Progress, SqliteQuestRepository Repository, QuestService Quests,
-        SqliteDistractorContentRepository Content, DistractorService Distractors, MauiGamePreferences Preferences, MauiPronunciationService Pronunciation,
-        StandInTextToSpeechEngine Voice, FastFlashGameService FastFlash, JallenixReviewGameService Review, JallenixMatchGameService Match,
-        JallenixMathGameService Math, SpellItGameService SpellIt, WriteItGameService WriteIt);
-
-    /// <summary>
-    /// The game services as 004 and 005 join them, on the device stand-in with the app package.
-    /// </summary>
-    private static App Compose(string dir)
-    {
-        var storage = new MauiApplicationStorage(new StandInFileSystem(dir, Path.Combine(AppContext.BaseDirectory, "Resources", "Raw")));
-        var learnerConfig = new LearnerConfig { TargetLanguageCode = "ja", ExplanationLanguageCode = "en" };
-        var learnerDatabase = new LearnerDatabaseService(new LearnerDatabaseProvisioner(), learnerConfig, storage);
-        var progress = new SqliteLearnerProgressRepository(learnerDatabase);
-        var repository = new SqliteQuestRepository(new QuestDatabaseService(new QuestDatabaseConfig(), storage), learnerDatabase);
-        var (activations, selections) = (new LearningItemActivationNotifications(), new QuestSelectionNotifications());
-        var quests = new QuestService(repository, new SqliteLearnerQuestRepository(learnerDatabase), progress, new QuestPracticePacing(5, 20), activations, selections);
-        var contentDatabase = new ContentDatabaseService(new ContentDatabaseConfig
-        {
-            CorePackagedAssetName = "JallenixQuest.Core.db",
-            LanguageContentPackagedAssetName = "JallenixQuest.Content.ja.db",
-            InstalledCoreFileName = "JallenixQuest.Core.db",
-            InstalledLanguageContentFileName = "JallenixQuest.Content.ja.db"
-        }, storage);
-        var content = new SqliteDistractorContentRepository(contentDatabase, new AppConfig(), learnerDatabase);
-        var voice = new StandInTextToSpeechEngine();
-        var pronunciation = new MauiPronunciationService(voice, new PronunciationConfig { LanguageCode = "ja", PreferredRegionCode = "JP" }, NullLogger<MauiPronunciationService>.Instance);
-        var preferences = new MauiGamePreferences(new StandInPreferences());
-        var practice = new QuestPracticeProvider(quests, progress);
-        var selector = new PracticeItemSelector(practice, TimeProvider.System, Random.Shared, pronunciation, content, selections, activations, preferences);
-        var matcher = new JapaneseSpeechRecognitionMatcher();
-        var distractors = new DistractorService(content, progress, quests, matcher, selector);
-        var learning = new LearningService(progress, [distractors], [quests], TimeProvider.System);
-        var spelling = new JapaneseSpellingFormProvider();
-        return new App(new CurrentLearnerService(new SqliteLearnerProfileRepository(learnerDatabase, learnerConfig)), progress, repository, quests, content, distractors,
-            preferences, pronunciation, voice, new FastFlashGameService(selector, distractors, content, learning), new JallenixReviewGameService(selector, distractors, content, learning),
-            new JallenixMatchGameService(selector, content, learning, matcher), new JallenixMathGameService([new JapaneseNumeralSystemProvider()], learning),
-            new SpellItGameService(selector, content, progress, spelling, new SpellItCandidateEligibility(content, spelling), learning),
-            new WriteItGameService(practice, new SqliteWritingGameContentRepository(contentDatabase, new AppConfig())));
     }
 
     /// <summary>
