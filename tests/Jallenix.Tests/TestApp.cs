@@ -48,18 +48,19 @@ internal sealed class TestApp : IDisposable
     {
         _app.Dispose();
         SqliteConnection.ClearAllPools();
-        // Background queue refills may still hold a database file for a moment.
-        for (var attempt = 0; ; attempt++)
+        // Background queue refills and quest maintenance may still hold a database file for a
+        // moment, or write it again just after the folder is gone.
+        for (var attempt = 0; attempt < 50 && Directory.Exists(DeviceDirectory); attempt++)
         {
             try
             {
                 Directory.Delete(DeviceDirectory, recursive: true);
-                return;
             }
-            catch (IOException) when (attempt < 50)
+            catch (IOException)
             {
-                Thread.Sleep(100);
             }
+
+            Thread.Sleep(100);
         }
     }
 }
