@@ -3,7 +3,6 @@
 using Jallenix.Access;
 using Jallenix.App;
 using Jallenix.DeviceStandIn;
-using Jallenix.ViewModels.Home;
 using Microsoft.Extensions.DependencyInjection;
 
 var builder = MauiProgram.CreateBuilder();
@@ -12,12 +11,4 @@ var app = builder.Build();
 
 var status = await app.Services.GetRequiredService<IAlphaTesterAccessService>().CheckAsync(args.FirstOrDefault());
 Console.WriteLine($"{status.State}: {status.Message}");
-if (!status.IsAuthorized)
-{
-    return 1;
-}
-
-var home = app.Services.GetRequiredService<HomeViewModel>();
-await home.RefreshAsync();
-Console.WriteLine(home.IsLearningAvailable ? "Learning is available." : "Choose a quest to start learning.");
-return 0;
+return status.IsAuthorized ? 0 : 1;

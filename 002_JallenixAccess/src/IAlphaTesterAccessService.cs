@@ -3,11 +3,6 @@ namespace Jallenix.Access;
 public interface IAlphaTesterAccessService
 {
     /// <summary>
-    /// The result of the latest check.
-    /// </summary>
-    AlphaTesterAccessStatus Current { get; }
-
-    /// <summary>
     /// Checks the alpha signup of the e-mail with the registration service, or from a recent cached
     /// grant; with no e-mail the state is NeedsEmail.
     /// </summary>

@@ -60,15 +60,9 @@ public sealed class DictionarySearchService : IDictionarySearchService
         var stopwatch = System.Diagnostics.Stopwatch.StartNew();
 
         IReadOnlyList<DictionarySearchResult> results;
-        // Until the path is warm, a search starts the shared cold execution, or joins one running
-        // the same request, so that a warm-up at the same time does not search a second time.
-        ColdExecution? execution = null;
-        lock (_warmStateSync)
-            if (!_isWarm && (_coldExecution is null || _coldExecution.Request == request))
-                execution = _coldExecution ?? StartColdExecutionLocked(request, ColdExecutionOrigin.RealSearch, cancellationToken);
         // The search runs on the thread pool, so any synchronous work in the repositories does not
         // block the caller's context.
-        results = execution is not null ? await execution.Task.WaitAsync(cancellationToken).ConfigureAwait(false) : await Task.Run(
+        results = await Task.Run(
             () => SearchCoreAsync(request.SearchText, request.WritingSystemCode, request.Limit, cancellationToken),
             cancellationToken).ConfigureAwait(false);
 

@@ -4,8 +4,6 @@ namespace Jallenix.Interface.Games;
 
 public interface IJallenixMatchGameService
 {
-    Task<JallenixMatchRound?> CreateRoundAsync(Guid learnerProfileId, string skillCode, bool englishAnswersOnly, CancellationToken cancellationToken);
-
     Task<JallenixMatchRound?> CreateRoundAsync(Guid learnerProfileId, IReadOnlyCollection<string> skillCodes, bool englishAnswersOnly, CancellationToken cancellationToken);
 
     /// <summary>

@@ -14,9 +14,6 @@ namespace Jallenix.Quests;
 /// </summary>
 public sealed class MarketplaceCatalogService : IMarketplaceCatalogService
 {
-    // Far above any catalog's size; a manifest announcing more is refused before downloading.
-    private const long MaxSnapshotBytes = 64 * 1024 * 1024;
-
     private readonly HttpClient _http;
     private readonly IMarketplaceDatabaseService _database;
     private readonly SemaphoreSlim _gate = new(1, 1);
@@ -44,7 +41,6 @@ public sealed class MarketplaceCatalogService : IMarketplaceCatalogService
                 ?? throw new InvalidDataException("The catalog manifest is empty.");
             var installed = await _database.GetRevisionAsync(cancellationToken);
             if (installed == manifest.Revision && !force) return false;
-            if (manifest.SizeBytes > MaxSnapshotBytes) throw new InvalidDataException("The catalog snapshot is too large.");
 
             var stagedPath = _database.CreateStagingPath();
             try
@@ -72,22 +68,13 @@ public sealed class MarketplaceCatalogService : IMarketplaceCatalogService
             HttpCompletionOption.ResponseHeadersRead,
             cancellationToken);
         response.EnsureSuccessStatusCode();
-        await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
-        await using var target = File.Create(stagedPath);
-        using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        var buffer = new byte[81920];
-        long size = 0;
-        int read;
-        while ((read = await source.ReadAsync(buffer, cancellationToken)) > 0)
-        {
-            // Reading stops as soon as the body runs past the manifest's size.
-            if ((size += read) > manifest.SizeBytes) break;
-            hash.AppendData(buffer, 0, read);
-            await target.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
-        }
+        await using (var source = await response.Content.ReadAsStreamAsync(cancellationToken))
+        await using (var target = File.Create(stagedPath))
+            await source.CopyToAsync(target, cancellationToken);
 
-        if (size != manifest.SizeBytes ||
-            !Convert.ToHexString(hash.GetHashAndReset()).Equals(manifest.Sha256, StringComparison.OrdinalIgnoreCase))
+        await using var staged = File.OpenRead(stagedPath);
+        if (staged.Length != manifest.SizeBytes ||
+            !Convert.ToHexString(await SHA256.HashDataAsync(staged, cancellationToken)).Equals(manifest.Sha256, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("The catalog snapshot does not match its manifest's size and SHA-256.");
     }
 }

@@ -358,8 +358,7 @@ public sealed class SubtitleQuestImportService(
 
     private static bool IsStandaloneLearningItem(TextToken token)
     {
-        return token.Role is TextTokenRole.Lexical or TextTokenRole.Interjection
-            && token.Role != TextTokenRole.Symbol;
+        return token.Role is TextTokenRole.Lexical or TextTokenRole.Interjection;
     }
 
     private async Task<(PhraseLearningItem Phrase, int Count)[]> CreatePhrasesAsync(string languageCode, IReadOnlyList<GrammarPhraseCandidate> phraseCandidates, IGrammarPhraseAnalyzer analyzer, IReadOnlyDictionary<string, string> resolved, CancellationToken ct)

@@ -22,7 +22,7 @@ public sealed class ContentDatabaseService(
 
     /// <summary>
     /// Installs both files once; concurrent callers wait for the same installation, and a failed
-    /// attempt is tried again by the next call. Throws when a configured name is blank.
+    /// attempt is tried again by the next call.
     /// </summary>
     public async Task InitializeAsync(CancellationToken cancellationToken)
     {
@@ -31,8 +31,6 @@ public sealed class ContentDatabaseService(
         try
         {
             if (_initialized) return;
-            if (new[] { config.CorePackagedAssetName, config.LanguageContentPackagedAssetName, config.InstalledCoreFileName, config.InstalledLanguageContentFileName }.Any(string.IsNullOrWhiteSpace))
-                throw new InvalidOperationException("ContentDatabaseConfig must name the packaged and installed content databases.");
             Directory.CreateDirectory(storage.AppDataDirectory);
             await PackagedDatabase.InstallAsync(storage, config.CorePackagedAssetName, InstalledPath(config.InstalledCoreFileName), logger, cancellationToken);
             await PackagedDatabase.InstallAsync(storage, config.LanguageContentPackagedAssetName, InstalledPath(config.InstalledLanguageContentFileName), logger, cancellationToken);

@@ -6,11 +6,11 @@ namespace Jallenix.DeviceStandIn;
 
 public sealed class StandInFilePicker(string deviceDirectory) : IFilePicker
 {
-    public string InboxDirectory { get; } = Path.Combine(deviceDirectory, "inbox");
+    private readonly string _inbox = Path.Combine(deviceDirectory, "inbox");
 
     public Task<FileResult?> PickAsync(PickOptions? options = null)
     {
-        var path = Directory.Exists(InboxDirectory) ? Directory.EnumerateFiles(InboxDirectory).FirstOrDefault() : null;
+        var path = Directory.Exists(_inbox) ? Directory.EnumerateFiles(_inbox).FirstOrDefault() : null;
         return Task.FromResult(path is null ? null : new FileResult(path));
     }
 

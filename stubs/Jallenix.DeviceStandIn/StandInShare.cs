@@ -6,13 +6,13 @@ namespace Jallenix.DeviceStandIn;
 
 public sealed class StandInShare(string deviceDirectory) : IShare
 {
-    public string OutboxDirectory { get; } = Path.Combine(deviceDirectory, "outbox");
+    private readonly string _outbox = Path.Combine(deviceDirectory, "outbox");
 
     public Task RequestAsync(ShareFileRequest request)
     {
         var path = request.File!.FullPath;
-        Directory.CreateDirectory(OutboxDirectory);
-        File.Copy(path, Path.Combine(OutboxDirectory, Path.GetFileName(path)), overwrite: true);
+        Directory.CreateDirectory(_outbox);
+        File.Copy(path, Path.Combine(_outbox, Path.GetFileName(path)), overwrite: true);
         return Task.CompletedTask;
     }
 

@@ -41,24 +41,21 @@ public sealed class OpenSubtitlesReplacement : IAsyncDisposable
         api.MapGet("/features", (string? query) => Results.Json(new
         {
             data = Features.Where(feature => feature.Type != "Episode" && feature.Title.Contains(query?.Trim() ?? "", StringComparison.OrdinalIgnoreCase))
-                .Select(feature => new { id = $"{feature.Id}", type = "feature", attributes = Describe(feature) }).ToArray()
+                .Select(feature => new { attributes = Describe(feature) }).ToArray()
         }));
         api.MapGet("/subtitles", (long id, string? languages) => Results.Json(new
         {
             data = _files.Select((name, index) => (Name: name, FileId: index + 1, Parts: name.Split('.')))
                 .Where(file => file.Parts[0] == $"{id}" && (languages ?? "").Split(',').Contains(file.Parts[1]))
-                .Select(file => new
-                {
-                    id = $"{file.FileId}", type = "subtitle",
-                    attributes = new { language = file.Parts[1], download_count = _downloads.GetValueOrDefault(file.Name), feature_details = new { feature_id = id }, files = new[] { new { file_id = file.FileId, file_name = file.Name } } }
-                }).ToArray()
+                .Select(file => new { attributes = new { download_count = _downloads.GetValueOrDefault(file.Name), files = new[] { new { file_id = file.FileId } } } })
+                .ToArray()
         }));
         api.MapPost("/download", (DownloadRequest body, HttpRequest request) =>
         {
             if (body.file_id < 1 || body.file_id > _files.Length) return Results.Json(new { message = "Invalid file_id" }, statusCode: 404);
             var name = _files[body.file_id - 1];
-            var count = _downloads.AddOrUpdate(name, 1, (_, value) => value + 1);
-            return Results.Json(new { link = $"{request.Scheme}://{request.Host}/files/{name}", file_name = name, requests = count, remaining = 100 - count });
+            _downloads.AddOrUpdate(name, 1, (_, value) => value + 1);
+            return Results.Json(new { link = $"{request.Scheme}://{request.Host}/files/{name}", file_name = name });
         });
         app.MapGet("/files/{name}", (string name) => _files.Contains(name)
             ? Results.File(Path.Combine(directory, name), "application/x-subrip; charset=utf-8", name)

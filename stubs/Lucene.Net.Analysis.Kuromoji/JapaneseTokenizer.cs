@@ -6,25 +6,20 @@ using Lucene.Net.Analysis.TokenAttributes;
 
 namespace Lucene.Net.Analysis.Ja;
 
-/// <summary>Segmentation modes of the real tokenizer; this stand-in segments the same way in all three.</summary>
+/// <summary>The segmentation mode 015 asks for; this stand-in has no other.</summary>
 public enum JapaneseTokenizerMode
 {
-    NORMAL,
-    SEARCH,
-    EXTENDED
+    SEARCH
 }
 
 /// <summary>
 /// Splits Japanese text by script runs and a closed list of particles and auxiliaries (see
-/// <see cref="JapaneseSegmenter"/>), and sets term, offset, position increment (always 1), base form,
-/// part of speech and reading. The whole input is read on <see cref="Reset"/>.
+/// <see cref="JapaneseSegmenter"/>), and sets term, base form, part of speech and reading. The whole input is read on <see cref="Reset"/>.
 /// </summary>
 public sealed class JapaneseTokenizer : Tokenizer
 {
     private readonly bool _discardPunctuation;
     private readonly ICharTermAttribute _term;
-    private readonly IOffsetAttribute _offset;
-    private readonly IPositionIncrementAttribute _positionIncrement;
     private readonly BaseFormAttribute _baseForm;
     private readonly PartOfSpeechAttribute _partOfSpeech;
     private readonly ReadingAttribute _reading;
@@ -46,8 +41,6 @@ public sealed class JapaneseTokenizer : Tokenizer
     {
         _discardPunctuation = discardPunctuation;
         _term = AddAttribute<ICharTermAttribute>();
-        _offset = AddAttribute<IOffsetAttribute>();
-        _positionIncrement = AddAttribute<IPositionIncrementAttribute>();
         _baseForm = (BaseFormAttribute)AddAttribute<IBaseFormAttribute>();
         _partOfSpeech = (PartOfSpeechAttribute)AddAttribute<IPartOfSpeechAttribute>();
         _reading = (ReadingAttribute)AddAttribute<IReadingAttribute>();
@@ -73,18 +66,9 @@ public sealed class JapaneseTokenizer : Tokenizer
         ClearAttributes();
         var morpheme = _morphemes[_next++];
         _term.SetEmpty().Append(_text[morpheme.Start..morpheme.End]);
-        _offset.SetOffset(CorrectOffset(morpheme.Start), CorrectOffset(morpheme.End));
-        _positionIncrement.PositionIncrement = 1;
         _baseForm.Value = morpheme.BaseForm;
         _partOfSpeech.Value = morpheme.PartOfSpeech;
         _reading.Value = morpheme.Reading;
         return true;
-    }
-
-    public override void End()
-    {
-        base.End();
-        var finalOffset = CorrectOffset(_text.Length);
-        _offset.SetOffset(finalOffset, finalOffset);
     }
 }

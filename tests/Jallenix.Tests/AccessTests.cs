@@ -31,7 +31,7 @@ public class AccessTests
 
         Assert.Equal((AlphaTesterAccessState.SignupRequired, "learner@example.com"), (refused.State, refused.Email));
         Assert.Equal(AlphaTesterAccessState.Unavailable, unreachable.State);
-        Assert.False(refused.IsAuthorized || unreachable.IsAuthorized || access.Current.IsAuthorized);
+        Assert.False(refused.IsAuthorized || unreachable.IsAuthorized);
     }
 
     private static int FreePort()

@@ -199,9 +199,6 @@ public sealed class DictionaryTests : IDisposable
         await NewContentDatabase(_app.Get<ContentDatabaseConfig>()).InitializeAsync(default);
         Assert.NotEqual(0L, Scalar("SELECT COUNT(*) FROM SenseGloss;"));
         Assert.NotEqual("old", Scalar("SELECT Value FROM DatabaseMetadata WHERE Key = 'ContentVersion';"));
-
-        await Assert.ThrowsAsync<InvalidOperationException>(
-            () => NewContentDatabase(new ContentDatabaseConfig()).InitializeAsync(default));
     }
 
     private ContentDatabaseService NewContentDatabase(ContentDatabaseConfig config) => new(config, _app.Get<IApplicationStorage>());

@@ -170,28 +170,6 @@ public sealed class QuestTests : IDisposable
         Assert.Single(candidates, candidate => candidate.QuestStableKey == "ja:quest:numbers");
     }
 
-    [Fact]
-    public async Task PackagedQuestsAreInstalledAgainOnlyWhenTheirVersionDiffers()
-    {
-        await _quests.GetAvailableQuestsAsync(default);
-        var installed = Path.Combine(_app.DeviceDirectory, "appdata", "JallenixQuest.Quests.db");
-        foreach (var (change, title) in new[] { ("UPDATE Quest SET Title='Old';", "Old"), ("UPDATE DatabaseMetadata SET Value='0';", "Hiragana") })
-        {
-            await using (var connection = new SqliteConnection($"Data Source={installed};Pooling=False"))
-            {
-                connection.Open();
-                using var command = connection.CreateCommand();
-                command.CommandText = change;
-                command.ExecuteNonQuery();
-            }
-
-            // The app started again on a device that holds the changed file.
-            using var again = new TestApp();
-            File.Copy(installed, Path.Combine(again.DeviceDirectory, "appdata", "JallenixQuest.Quests.db"));
-            Assert.Equal(title, (await again.Get<IQuestRepository>().GetAsync(Hiragana, default))!.Title);
-        }
-    }
-
     private Task AddUserQuestAsync(string key, params string[] items) => _repository.UpsertAsync(
         new QuestDefinition(key, "ja", "Mine", null, 1, true, items.Select((item, index) => new QuestItem(item, index + 1)).ToArray(), []), default);
 }

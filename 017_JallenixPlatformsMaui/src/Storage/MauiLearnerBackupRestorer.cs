@@ -5,12 +5,10 @@ using Microsoft.Maui.Storage;
 namespace Jallenix.Platforms.Maui.Storage;
 
 /// <summary>
-/// Restores the learner database from a file the learner picks; false when none is picked. The
-/// picked file is copied into the cache folder first and restored from there.
+/// Restores the learner database from a file the learner picks; false when none is picked.
 /// </summary>
 public sealed class MauiLearnerBackupRestorer(
     ILearnerDatabaseBackupService backupService,
-    IFileSystem fileSystem,
     IFilePicker filePicker) : ILearnerBackupRestorer
 {
     public async Task<bool> RestoreAsync(CancellationToken cancellationToken)
@@ -21,22 +19,8 @@ public sealed class MauiLearnerBackupRestorer(
             return false;
         }
 
-        var path = Path.Combine(fileSystem.CacheDirectory, $"restore-{Guid.NewGuid():N}.db");
-        try
-        {
-            // The picker hands over a file on the device's storage, read by its path.
-            await using (var source = File.OpenRead(picked.FullPath))
-            await using (var target = File.Create(path))
-            {
-                await source.CopyToAsync(target, cancellationToken);
-            }
-
-            await backupService.RestoreAsync(path, cancellationToken);
-            return true;
-        }
-        finally
-        {
-            File.Delete(path);
-        }
+        // The backup service checks a copy of the file before it replaces anything.
+        await backupService.RestoreAsync(picked.FullPath, cancellationToken);
+        return true;
     }
 }

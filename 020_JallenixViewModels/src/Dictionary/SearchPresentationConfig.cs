@@ -5,10 +5,10 @@ namespace Jallenix.ViewModels.Dictionary;
 /// </summary>
 public sealed class SearchPresentationConfig
 {
-    public string SearchPrompt { get; init; } = "Search words and kanji by English meaning.";
-    public string AllLabel { get; init; } = "All";
-    public string SearchingText { get; init; } = "Searching...";
-    public int ResultLimit { get; init; } = 50;
-    public string NoResultsText { get; init; } = "No results for \"{0}\".";
-    public string FailureText { get; init; } = "Search failed. Please try again.";
+    public required string SearchPrompt { get; init; }
+    public required string AllLabel { get; init; }
+    public required string SearchingText { get; init; }
+    public required int ResultLimit { get; init; }
+    public required string NoResultsText { get; init; }
+    public required string FailureText { get; init; }
 }

@@ -100,7 +100,12 @@ public abstract partial class GameScreenViewModel(
 
     private bool CanAdvance() => HasAnswered && !IsSaving && !IsLoading;
 
-    protected abstract void ResetSession();
+    /// <summary>
+    /// Starts a fresh session of the game service, for a screen whose service keeps one.
+    /// </summary>
+    protected virtual void ResetSession()
+    {
+    }
 
     /// <summary>
     /// Builds the next round, from Targets when given; leaves HasRound false when there is none.
@@ -264,7 +269,6 @@ public abstract partial class GameScreenViewModel(
         HasRound = false;
         HasAnswered = false;
         IsSaving = false;
-        Clock?.Stop();
         ClearRound();
     }
 }

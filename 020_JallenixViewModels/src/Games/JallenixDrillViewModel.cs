@@ -47,10 +47,6 @@ public sealed partial class JallenixDrillViewModel(
         _ => null
     };
 
-    protected override void ResetSession()
-    {
-    }
-
     protected override async Task LoadRoundAsync(CancellationToken cancellationToken)
     {
         var english = preferences.EnglishAnswersOnly;

@@ -40,10 +40,6 @@ public sealed partial class JallenixMatchViewModel(
     public ObservableCollection<JallenixMatchChoiceViewModel> TestingTiles { get; } = [];
     public ObservableCollection<JallenixMatchChoiceViewModel> DefinitionTiles { get; } = [];
 
-    protected override void ResetSession()
-    {
-    }
-
     protected override async Task LoadRoundAsync(CancellationToken cancellationToken)
     {
         var english = preferences.EnglishAnswersOnly;
