@@ -20,29 +20,22 @@ public sealed class SqliteMarketplaceRepository(IMarketplaceDatabaseService data
         if (!database.HasCatalog) return [];
         await using var connection = database.CreateReadOnlyConnection();
         await connection.OpenAsync(cancellationToken);
-        await using var command = connection.CreateCommand();
-        command.CommandText = Query.Marketplace.Search;
-        command.Parameters.AddWithValue("$text", (object?)MatchExpression(filter.Text) ?? DBNull.Value);
-        command.Parameters.AddWithValue("$target", (object?)filter.TargetLanguageCode ?? DBNull.Value);
-        command.Parameters.AddWithValue("$metadata", (object?)filter.MetadataLanguageCode ?? DBNull.Value);
-        command.Parameters.AddWithValue("$scheme", (object?)filter.DifficultyScheme ?? DBNull.Value);
-        command.Parameters.AddWithValue("$difficulty", (object?)filter.DifficultyCode ?? DBNull.Value);
-        command.Parameters.AddWithValue("$free", filter.IsFree is { } free ? (free ? 1 : 0) : DBNull.Value);
-        command.Parameters.AddWithValue("$tag", (object?)filter.Tag ?? DBNull.Value);
-        command.Parameters.AddWithValue("$limit", filter.Limit);
-        command.Parameters.AddWithValue("$offset", filter.Offset);
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-        var quests = new List<MarketplaceQuest>();
-        string? Text(int column) => reader.IsDBNull(column) ? null : reader.GetString(column);
-        while (await reader.ReadAsync(cancellationToken))
-        {
-            quests.Add(new MarketplaceQuest(
-                reader.GetGuid(0), reader.GetString(1), reader.GetString(2), Text(3), reader.GetString(4),
-                reader.GetString(5), Text(6), Text(7), Text(8), reader.GetInt32(9), reader.GetInt32(10),
-                reader.GetString(11), reader.GetString(12), reader.GetInt64(13), reader.GetBoolean(14)));
-        }
-
-        return quests;
+        return await connection.ReadAllAsync(
+            Query.Marketplace.Search,
+            [
+                ("$text", MatchExpression(filter.Text)), ("$target", filter.TargetLanguageCode), ("$metadata", filter.MetadataLanguageCode),
+                ("$scheme", filter.DifficultyScheme), ("$difficulty", filter.DifficultyCode), ("$free", filter.IsFree is { } free ? (free ? 1 : 0) : null),
+                ("$tag", filter.Tag), ("$limit", filter.Limit), ("$offset", filter.Offset),
+            ],
+            reader =>
+            {
+                string? Text(int column) => reader.IsDBNull(column) ? null : reader.GetString(column);
+                return new MarketplaceQuest(
+                    reader.GetGuid(0), reader.GetString(1), reader.GetString(2), Text(3), reader.GetString(4),
+                    reader.GetString(5), Text(6), Text(7), Text(8), reader.GetInt32(9), reader.GetInt32(10),
+                    reader.GetString(11), reader.GetString(12), reader.GetInt64(13), reader.GetBoolean(14));
+            },
+            cancellationToken);
     }
 
     /// <summary>
