@@ -2,6 +2,7 @@ using Jallenix.Access;
 using Jallenix.Common.Configuration;
 using Jallenix.DependencyInjection;
 using Jallenix.DependencyInjection.Maui;
+using Jallenix.Interface.Dictionary;
 using Jallenix.Interface.Platform.Storage;
 using Jallenix.ViewModels.Dictionary;
 using Microsoft.Extensions.Configuration;
@@ -20,7 +21,16 @@ namespace Jallenix.App;
 /// </summary>
 public static class MauiProgram
 {
-    public static MauiApp CreateMauiApp() => CreateBuilder().Build();
+    public static MauiApp CreateMauiApp()
+    {
+        var app = CreateBuilder().Build();
+        // The first meaning search scans every meaning, so one cold search is run at start; a
+        // failure only costs the first real search its speed.
+        var logger = app.Services.GetRequiredService<ILogger<MauiApp>>();
+        _ = app.Services.GetRequiredService<IDictionarySearchService>().WarmUpAsync(CancellationToken.None)
+            .ContinueWith(task => logger.LogWarning(task.Exception, "Dictionary warm-up failed."), TaskContinuationOptions.OnlyOnFaulted);
+        return app;
+    }
 
     /// <summary>
     /// Everything registered; a host may add services, such as a device stand-in, before Build.

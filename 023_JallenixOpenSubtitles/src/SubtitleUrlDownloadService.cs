@@ -16,7 +16,7 @@ public sealed class SubtitleUrlDownloadService(HttpClient httpClient, IApplicati
         // client's subtitle API address.
         if (!Uri.TryCreate(url.Trim(), UriKind.Absolute, out Uri? uri) || uri.Scheme is not ("http" or "https"))
         {
-            throw new ArgumentException("Enter an http or https link to a subtitle file.", nameof(url));
+            throw new ArgumentException("Enter an http or https link to a subtitle file.");
         }
 
         using HttpResponseMessage response = await httpClient.GetAsync(uri, cancellationToken);

@@ -7,6 +7,7 @@ using System.Net;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace Jallenix.OpenSubtitlesServer;
@@ -99,6 +100,8 @@ public sealed class OpenSubtitlesReplacement : IAsyncDisposable
             }).ToArray()
         };
     }
+
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
 
     public ValueTask DisposeAsync() => _app.DisposeAsync();
 }

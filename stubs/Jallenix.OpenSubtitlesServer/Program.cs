@@ -6,4 +6,4 @@ using Jallenix.OpenSubtitlesServer;
 var port = args.Length > 1 && args[0] == "--port" ? int.Parse(args[1]) : 5302;
 await using var server = await OpenSubtitlesReplacement.StartAsync(port);
 Console.WriteLine($"OpenSubtitles replacement at {server.ApiBaseUrl}; subtitle files at {server.BaseUri}files/");
-await Task.Delay(Timeout.Infinite);
+await server.WaitForShutdownAsync();

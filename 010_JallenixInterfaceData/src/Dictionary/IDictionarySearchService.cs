@@ -15,6 +15,11 @@ public interface IDictionarySearchService
         int limit,
         CancellationToken cancellationToken);
 
+    /// <summary>
+    /// Runs one cold search so that the first real search is fast.
+    /// </summary>
+    Task WarmUpAsync(CancellationToken cancellationToken);
+
     Task<IReadOnlyList<WritingSystem>> GetAvailableWritingSystemsAsync(
         CancellationToken cancellationToken);
 }
