@@ -24,13 +24,9 @@ public sealed class SqliteLearnerQuestRepository(ILearnerDatabaseService databas
         await _database.InitializeAsync(ct);
         await using var connection = _database.CreateWritableConnection();
         await connection.OpenAsync(ct);
-        await using var command = Command(connection, null, Query.LearnerQuestGet,
-            ("@profileId", profileId.ToString("D")), ("@activeOnly", activeOnly ? 1 : 0));
-        await using var reader = await command.ExecuteReaderAsync(ct);
-        var results = new List<LearnerQuestSelection>();
-        while (await reader.ReadAsync(ct))
-            results.Add(new(profileId, reader.GetString(0), reader.GetString(1), reader.GetInt64(2) == 1));
-        return results;
+        return await connection.ReadAllAsync(Query.LearnerQuestGet,
+            [("@profileId", profileId.ToString("D")), ("@activeOnly", activeOnly ? 1 : 0)],
+            reader => new LearnerQuestSelection(profileId, reader.GetString(0), reader.GetString(1), reader.GetInt64(2) == 1), ct);
     }
 
     public Task UpsertAsync(LearnerQuestSelection selection, CancellationToken ct) =>
@@ -86,7 +82,7 @@ public sealed class SqliteLearnerQuestRepository(ILearnerDatabaseService databas
     }
 
     private static SqliteCommand Command(
-        SqliteConnection connection, SqliteTransaction? tx, string sql, params (string Name, object Value)[] parameters)
+        SqliteConnection connection, SqliteTransaction tx, string sql, params (string Name, object Value)[] parameters)
     {
         var command = connection.CreateCommand();
         command.Transaction = tx;
