@@ -18,7 +18,8 @@ public sealed class MarketplaceDatabaseService(IApplicationStorage storage) : IM
 
     public bool HasCatalog => File.Exists(DatabasePath);
 
-    public SqliteConnection CreateReadOnlyConnection() => new(ConnectionString(DatabasePath, pooling: true));
+    public SqliteConnection CreateReadOnlyConnection() =>
+        new(new SqliteConnectionStringBuilder { DataSource = DatabasePath, Mode = SqliteOpenMode.ReadOnly }.ToString());
 
     public async Task<long?> GetRevisionAsync(CancellationToken cancellationToken)
     {
@@ -39,7 +40,7 @@ public sealed class MarketplaceDatabaseService(IApplicationStorage storage) : IM
     public async Task InstallAsync(string stagedPath, CatalogManifest manifest, CancellationToken cancellationToken)
     {
         // Unpooled, so no handle on the staged file outlives the checks.
-        await using (var connection = new SqliteConnection(ConnectionString(stagedPath, pooling: false)))
+        await using (var connection = new SqliteConnection(PackagedDatabase.ReadOnly(stagedPath)))
         {
             try
             {
@@ -71,7 +72,4 @@ public sealed class MarketplaceDatabaseService(IApplicationStorage storage) : IM
         var value = await command.ExecuteScalarAsync(cancellationToken);
         return value is DBNull ? null : value;
     }
-
-    private static string ConnectionString(string path, bool pooling) =>
-        new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadOnly, Pooling = pooling }.ToString();
 }
