@@ -59,10 +59,37 @@ public sealed class DictionarySearchService : IDictionarySearchService
             request.Limit);
         var stopwatch = System.Diagnostics.Stopwatch.StartNew();
 
-        IReadOnlyList<DictionarySearchResult> results;
+        IReadOnlyList<DictionarySearchResult>? results = null;
+        // While the path is cold, the search joins the running cold execution or starts one. A
+        // shared execution for another request only warms the path, and if another caller's one
+        // fails while this token is live, the search runs on its own below.
+        ColdExecution? execution = null;
+        var ownsExecution = false;
+        lock (_warmStateSync)
+        {
+            if (!_isWarm)
+            {
+                ownsExecution = _coldExecution is null;
+                execution = _coldExecution ?? StartColdExecutionLocked(request, ColdExecutionOrigin.RealSearch, cancellationToken);
+            }
+        }
+
+        if (execution is not null)
+        {
+            try
+            {
+                var shared = await execution.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
+                if (execution.Request == request)
+                    results = shared;
+            }
+            catch when (!ownsExecution && !cancellationToken.IsCancellationRequested)
+            {
+            }
+        }
+
         // The search runs on the thread pool, so any synchronous work in the repositories does not
         // block the caller's context.
-        results = await Task.Run(
+        results ??= await Task.Run(
             () => SearchCoreAsync(request.SearchText, request.WritingSystemCode, request.Limit, cancellationToken),
             cancellationToken).ConfigureAwait(false);
 

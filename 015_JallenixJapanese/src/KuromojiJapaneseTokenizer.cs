@@ -189,7 +189,7 @@ public sealed class KuromojiJapaneseTokenizer : ITextTokenizer
         {
             var current = result[i];
             // なっ with no following て or た, including at the end of the text, is marked as a
-            // grammar cue.
+            // fragment.
             if (current.DictionaryForm == "なる" &&
                 current.Surface == "なっ" &&
                 (i + 1 >= result.Length ||

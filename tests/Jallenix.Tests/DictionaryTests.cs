@@ -69,7 +69,10 @@ public sealed class DictionaryTests : IDisposable
 
         // "one" starts with the text; the rest contain it, common words before the uncommon
         // spelling 友だち and the kanji that are no word of their own.
+        // Two searches on the cold path share one execution.
+        var first = service.SearchByMeaningAsync("on", null, 50, default);
         var results = await service.SearchByMeaningAsync("on", null, 50, default);
+        Assert.Same(await first, results);
         Assert.Equal(
             ["一", "いち", "テレビ", "人", "友達", "金", "かね", "ともだち", "ひと", "友だち", "月", "見"],
             results.Select(result => result.Text));
