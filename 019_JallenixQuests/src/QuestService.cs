@@ -145,10 +145,10 @@ public sealed class QuestService : IQuestService, ILearningResultCommittedHandle
                 while (true)
                 {
                     // CancellationToken.None is used because no caller waits on this loop.
-                    // ObjectDisposedException is swallowed so the entry below is still removed and
-                    // the loop ends.
+                    // Any failure of the pass, such as ObjectDisposedException or an unknown quest
+                    // key, is swallowed so the flag check below still runs and the entry is removed.
                     try { await EnsurePracticeWindowAsync(profileId, CancellationToken.None); }
-                    catch (ObjectDisposedException) { }
+                    catch (Exception) { }
                     // The flag is checked and the entry removed under the same lock that callers
                     // use to set the flag. A commit therefore either sets the flag on a live loop
                     // or, once the entry is gone, starts a new loop. None is lost between the two.

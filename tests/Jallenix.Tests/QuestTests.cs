@@ -170,6 +170,24 @@ public sealed class QuestTests : IDisposable
         Assert.Single(candidates, candidate => candidate.QuestStableKey == "ja:quest:numbers");
     }
 
+    [Fact]
+    public async Task MaintenanceRebuildsAgainAfterAPassThatFailed()
+    {
+        var (selections, handler) = (_app.Get<ILearnerQuestRepository>(), _app.Get<ILearningResultCommittedHandler>());
+        await selections.UpsertAsync(new(_id, Hiragana, "reading-only", true), default);
+        await selections.UpsertAsync(new(_id, "user:ja:gone", "reading-only", true), default);
+        // The pass fails on the selection whose quest no longer exists.
+        await handler.OnLearningResultCommittedAsync(_id, default);
+        await Task.Delay(500);
+
+        await selections.UpsertAsync(new(_id, "user:ja:gone", "reading-only", false), default);
+        await handler.OnLearningResultCommittedAsync(_id, default);
+
+        for (var attempt = 0; attempt < 50 && (await _progress.GetAllProgressAsync(_id, default)).Count == 0; attempt++)
+            await Task.Delay(100);
+        Assert.Equal(5, (await _progress.GetAllProgressAsync(_id, default)).Count);
+    }
+
     private Task AddUserQuestAsync(string key, params string[] items) => _repository.UpsertAsync(
         new QuestDefinition(key, "ja", "Mine", null, 1, true, items.Select((item, index) => new QuestItem(item, index + 1)).ToArray(), []), default);
 }
