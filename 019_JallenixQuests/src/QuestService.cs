@@ -276,7 +276,9 @@ public sealed class QuestService : IQuestService, ILearningResultCommittedHandle
     private async Task<IReadOnlyList<CurriculumItem>> BuildCurriculumAsync(Guid profileId, IReadOnlyCollection<LearnerQuestSelection> selections, CancellationToken ct)
     {
         Dictionary<string, CurriculumItem> combined = new(StringComparer.Ordinal);
-        foreach (LearnerQuestSelection selection in selections)
+        // Retain Knowledge is read after every quest, so a quest's order and requirements win
+        // over it whatever the selection order.
+        foreach (LearnerQuestSelection selection in selections.OrderBy(x => x.QuestStableKey == RetainKnowledgeDefinition.StableKey))
         {
             if (selection.QuestStableKey == RetainKnowledgeDefinition.StableKey)
             {
@@ -290,8 +292,8 @@ public sealed class QuestService : IQuestService, ILearningResultCommittedHandle
                     if (!combined.TryGetValue(row.LearningItem.StableKey, out CurriculumItem? item))
                     {
                         // Retain Knowledge items take their order from the progress list and use
-                        // int.MaxValue as the quest order, so any quest placing the same item
-                        // sorts ahead of it.
+                        // int.MaxValue as the quest order. An item a quest places is already here,
+                        // so it keeps that quest's order.
                         item = new CurriculumItem(row.LearningItem.StableKey, itemIndex + 1, int.MaxValue, []);
                         combined.Add(item.StableKey, item);
                     }

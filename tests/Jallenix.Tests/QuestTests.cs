@@ -171,6 +171,20 @@ public sealed class QuestTests : IDisposable
     }
 
     [Fact]
+    public async Task AQuestSharingAnItemWithRetainKnowledgeKeepsItsRequirement()
+    {
+        await AddUserQuestAsync("user:ja:mine", "ja:grapheme:5c71", "ja:lexeme:inu");
+        await _quests.SetSelectionAsync(_id, "user:ja:mine", "reading-only", true, default);
+        await _progress.SaveCurrentStateAsync(new(_id, new("ja:lexeme:inu"), SkillCodes.Reading, 60, 3, 0, DateTimeOffset.UtcNow, null, null), [], default);
+        // Retain Knowledge's key sorts before the user quest's, so its selection is read first.
+        await _quests.SetSelectionAsync(_id, "system:retain-knowledge", "all-existing", true, default);
+
+        var candidates = await _quests.GetPracticeCandidatesAsync(_id, null, default);
+
+        Assert.Equal("user:ja:mine", candidates.Single(candidate => candidate.LearningItemStableKey == "ja:lexeme:inu").QuestStableKey);
+    }
+
+    [Fact]
     public async Task MaintenanceRebuildsAgainAfterAPassThatFailed()
     {
         var (selections, handler) = (_app.Get<ILearnerQuestRepository>(), _app.Get<ILearningResultCommittedHandler>());
