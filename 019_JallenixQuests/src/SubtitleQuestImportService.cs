@@ -231,7 +231,7 @@ public sealed class SubtitleQuestImportService(
         Dictionary<string, List<string>> contexts = new(StringComparer.Ordinal);
         for (int index = 0; index < cueTokens.Count; index++)
         {
-            foreach (TextToken token in cueTokens[index].Where(IsStandaloneLearningItem))
+            foreach (TextToken token in cueTokens[index].Where(token => IsStandaloneLearningItem(token) && !string.IsNullOrWhiteSpace(token.DictionaryForm)))
             {
                 // The key lookup mirrors the stable key choice used for ranking: dictionary form
                 // first, then surface.
