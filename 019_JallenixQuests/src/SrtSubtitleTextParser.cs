@@ -30,6 +30,7 @@ public sealed partial class SrtSubtitleTextParser : ISubtitleTextParser
         var currentLines = new List<string>();
         var currentStart = TimeSpan.Zero;
         var currentEnd = TimeSpan.Zero;
+        var timed = false;
 
         // The appended empty line acts as a final blank separator, so the last cue is flushed even
         // when the file does not end with a blank line.
@@ -40,6 +41,7 @@ public sealed partial class SrtSubtitleTextParser : ISubtitleTextParser
             {
                 AddCue(rawCues, currentLines, speakerNames, currentStart, currentEnd);
                 currentStart = currentEnd = TimeSpan.Zero;
+                timed = false;
                 continue;
             }
 
@@ -47,8 +49,10 @@ public sealed partial class SrtSubtitleTextParser : ISubtitleTextParser
             {
                 currentStart = start;
                 currentEnd = end;
+                timed = true;
             }
-            else if (currentLines.Count > 0 || !int.TryParse(line, out _))
+            // Only a numeric line before the timing line is a cue index; after it, a number is text.
+            else if (currentLines.Count > 0 || timed || !int.TryParse(line, out _))
             {
                 currentLines.Add(line);
             }
