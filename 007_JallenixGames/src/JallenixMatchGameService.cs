@@ -128,35 +128,41 @@ public sealed class JallenixMatchGameService : IJallenixMatchGameService
         var skillCode = targets[0].SkillCode;
         var content = await _content.GetItemsAsync([.. targets.Select(target => target.LearningItemStableKey)], ct);
         var contentByKey = content.ToDictionary(item => item.StableKey, StringComparer.Ordinal);
-        // The round's item type comes from the first target with content that passes the
-        // English-prompt rule, so later targets of other types are dropped.
-        var roundItemType = targets.Select(target => contentByKey.GetValueOrDefault(target.LearningItemStableKey))
-            .FirstOrDefault(item => item is not null && (!englishAnswersOnly || item.HasLearnerLanguagePrompt))?.ItemTypeCode;
-        var selectedPronunciations = new HashSet<string>(StringComparer.Ordinal);
-        // Answers must be distinct exactly and prompts distinct ignoring case, so every tile has
-        // only one valid partner.
-        var items = targets
-            .Where(target => contentByKey.ContainsKey(target.LearningItemStableKey))
-            .Select(target => contentByKey[target.LearningItemStableKey])
-            .Where(item => item.ItemTypeCode == roundItemType
-                && (!englishAnswersOnly || item.HasLearnerLanguagePrompt)
-                && !string.IsNullOrWhiteSpace(item.AnswerText)
-                && !string.IsNullOrWhiteSpace(item.PromptText)
-                && (skillCode != "listening" || !string.IsNullOrWhiteSpace(item.PronunciationText)))
-            .GroupBy(item => item.AnswerText, StringComparer.Ordinal)
-            .Select(group => group.First())
-            .GroupBy(item => item.PromptText, StringComparer.OrdinalIgnoreCase)
-            .Select(group => group.First())
-            .Where(item =>
-            {
-                // Normalized pronunciations must be unique; an empty one is accepted for reading
-                // but rejects the item for listening.
-                var pronunciation = _pronunciations.Normalize(item.PronunciationText);
-                return pronunciation.Length == 0 ? skillCode != "listening" : selectedPronunciations.Add(pronunciation);
-            })
-            .Take(itemLimit)
-            .Select(item => new JallenixMatchItem(item.StableKey, item.AnswerText, item.PromptText, item.PronunciationText))
-            .ToArray();
+        // The round's item type is the first, in order of first appearance among targets with
+        // content that passes the English-prompt rule, whose items fill itemLimit (else the last
+        // tried); targets of other types are dropped.
+        var roundItemTypes = targets.Select(target => contentByKey.GetValueOrDefault(target.LearningItemStableKey))
+            .Where(item => item is not null && (!englishAnswersOnly || item.HasLearnerLanguagePrompt)).Select(item => item!.ItemTypeCode).Distinct();
+        JallenixMatchItem[] items = [];
+        foreach (var roundItemType in roundItemTypes)
+        {
+            var selectedPronunciations = new HashSet<string>(StringComparer.Ordinal);
+            // Answers must be distinct exactly and prompts distinct ignoring case, so every tile has
+            // only one valid partner.
+            items = targets
+                .Where(target => contentByKey.ContainsKey(target.LearningItemStableKey))
+                .Select(target => contentByKey[target.LearningItemStableKey])
+                .Where(item => item.ItemTypeCode == roundItemType
+                    && (!englishAnswersOnly || item.HasLearnerLanguagePrompt)
+                    && !string.IsNullOrWhiteSpace(item.AnswerText)
+                    && !string.IsNullOrWhiteSpace(item.PromptText)
+                    && (skillCode != "listening" || !string.IsNullOrWhiteSpace(item.PronunciationText)))
+                .GroupBy(item => item.AnswerText, StringComparer.Ordinal)
+                .Select(group => group.First())
+                .GroupBy(item => item.PromptText, StringComparer.OrdinalIgnoreCase)
+                .Select(group => group.First())
+                .Where(item =>
+                {
+                    // Normalized pronunciations must be unique; an empty one is accepted for reading
+                    // but rejects the item for listening.
+                    var pronunciation = _pronunciations.Normalize(item.PronunciationText);
+                    return pronunciation.Length == 0 ? skillCode != "listening" : selectedPronunciations.Add(pronunciation);
+                })
+                .Take(itemLimit)
+                .Select(item => new JallenixMatchItem(item.StableKey, item.AnswerText, item.PromptText, item.PronunciationText))
+                .ToArray();
+            if (items.Length == itemLimit) break;
+        }
         if (items.Length == 0) return null;
         // Both tile columns are shuffled independently, so their positions do not reveal the
         // pairs.

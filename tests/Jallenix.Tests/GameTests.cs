@@ -126,6 +126,17 @@ public sealed class GameTests : IDisposable
     }
 
     [Fact]
+    public async Task MatchFillsTheRoundFromAnotherItemTypeWhenTheFirstPickedTypeIsShort()
+    {
+        // Retention items are drawn oldest first, so the never-practised word comes before the five kana.
+        string[] kana = [.. new[] { "3042", "3044", "3046", "3048", "304a" }.Select(code => $"ja:grapheme:{code}")];
+        using var app = new TestApp(configure: services => services.AddSingleton<IPracticeProvider>(new Provider([
+            new("system:retain-knowledge", "ja:lexeme:san", "reading", 0, null, 1, 1, 1), .. kana.Select(key => new PracticeCandidate("system:retain-knowledge", key, "reading", 0, DateTimeOffset.UtcNow, 1, 1, 1))])));
+        var round = await app.Get<IJallenixMatchGameService>().CreateRoundAsync(_id, ["reading"], false, default);
+        Assert.Equal(kana, round!.Items.Select(item => item.LearningItemStableKey).Order());
+    }
+
+    [Fact]
     public async Task MathRecordsOnlyARightAnswerForEveryNumeralInTheEquation()
     {
         var screen = _app.Get<JallenixMathViewModel>();
