@@ -445,7 +445,7 @@ public sealed class PracticeItemSelector : IPracticeItemSelector, IPracticeSelec
                 state.Skills,
                 state.Capacity,
                 CancellationToken.None);
-            IReadOnlyDictionary<string, GameContentItem>? renderable = null;
+            Dictionary<string, GameContentItem>? renderable = null;
             if (_content is not null && candidates.Count > 0)
             {
                 renderable = (await _content.GetItemsAsync(
@@ -477,6 +477,11 @@ public sealed class PracticeItemSelector : IPracticeItemSelector, IPracticeSelec
                     state.Consumed.Clear();
                     state.Live = candidates.Take(state.Capacity).ToList();
                 }
+                // Live items kept from before may be missing from this fetch, so their content
+                // carries over from the previous Renderable and they stay showable.
+                foreach (var candidate in existing)
+                    if (renderable is not null && state.Renderable?.TryGetValue(candidate.LearningItemStableKey, out var item) == true)
+                        renderable.TryAdd(candidate.LearningItemStableKey, item);
                 state.Renderable = renderable;
                 // Only a provider result that filled capacity triggers background refills. A short
                 // result means more candidates would not arrive.

@@ -257,6 +257,22 @@ public sealed class GameTests : IDisposable
     }
 
     [Fact]
+    public async Task SelectorStillShowsLiveItemsARefillKeepsThoughTheProviderNoLongerOffersThem()
+    {
+        List<PracticeCandidate> offered = [new("q", "ja:grapheme:3042", "reading", 0, null, 1, 1, 1), new("q", "ja:grapheme:3044", "reading", 0, null, 2, 1, 1)];
+        using var app = new TestApp(configure: services => services.AddSingleton<IPracticeProvider>(new Provider(offered)));
+        var selector = app.Get<PracticeItemSelector>();
+        var first = Assert.Single(await selector.SelectAsync(new(_id, ["reading"], [], 1), default)).LearningItemStableKey;
+        // The refill no longer offers the live item left over, only a new one.
+        offered.Clear();
+        offered.Add(new("q", "ja:grapheme:3046", "reading", 0, null, 3, 1, 1));
+        selector.Refresh(_id);
+
+        var left = first == "ja:grapheme:3042" ? "ja:grapheme:3044" : "ja:grapheme:3042";
+        Assert.Equal(new[] { left, "ja:grapheme:3046" }.Order(), (await selector.SelectAsync(new(_id, ["reading"], [], 5), default)).Select(pick => pick.LearningItemStableKey).Order());
+    }
+
+    [Fact]
     public async Task DistractorsKeepTheTargetsTypeAndWritingSystemAndDropEqualSoundsAndSmallForms()
     {
         // 三 and 山 both read サン, さん is a word, ぁ a small kana.
