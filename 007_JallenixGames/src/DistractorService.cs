@@ -70,6 +70,13 @@ public sealed class DistractorService : IDistractorService, ILearningEvidenceCom
             if (key.LearningVersion == learningVersions.GetValueOrDefault((request.LearnerProfileId, request.SkillCode))
                 && key.QueueVersion == queue.Version)
             {
+                // Entries of an older queue version or a superseded learning version can never
+                // match again, so they are dropped rather than kept for good.
+                foreach (PreparedKey stale in prepared.Keys.Where(entry => entry.QueueVersion != key.QueueVersion
+                    || entry.LearningVersion != learningVersions.GetValueOrDefault((entry.LearnerProfileId, entry.SkillCode))).ToArray())
+                {
+                    prepared.Remove(stale);
+                }
                 prepared[key] = results;
             }
         }
