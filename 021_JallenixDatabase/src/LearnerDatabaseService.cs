@@ -83,9 +83,9 @@ public sealed class LearnerDatabaseService(
                 await copy.OpenAsync(cancellationToken);
                 try
                 {
-                    if (await ScalarAsync(copy, Query.LearnerIntegrityCheck, cancellationToken) as string != "ok" ||
-                        Convert.ToInt64(await ScalarAsync(copy, Query.LearnerBackupRecognizedSchema, cancellationToken)) != 5 ||
-                        Convert.ToInt64(await ScalarAsync(copy, Query.LearnerForeignKeyViolationCount, cancellationToken)) != 0)
+                    if (await PackagedDatabase.ScalarAsync(copy, Query.LearnerIntegrityCheck, cancellationToken) as string != "ok" ||
+                        Convert.ToInt64(await PackagedDatabase.ScalarAsync(copy, Query.LearnerBackupRecognizedSchema, cancellationToken)) != 5 ||
+                        Convert.ToInt64(await PackagedDatabase.ScalarAsync(copy, Query.LearnerForeignKeyViolationCount, cancellationToken)) != 0)
                         throw new InvalidDataException(NotABackupMessage);
                     await provisioner.ProvisionAsync(copy, cancellationToken);
                 }
@@ -128,11 +128,4 @@ public sealed class LearnerDatabaseService(
         ForeignKeys = true,
         Pooling = pooling
     }.ToString();
-
-    private static async Task<object?> ScalarAsync(SqliteConnection connection, string sql, CancellationToken ct)
-    {
-        await using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        return await command.ExecuteScalarAsync(ct);
-    }
 }

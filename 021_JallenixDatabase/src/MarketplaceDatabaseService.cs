@@ -26,7 +26,7 @@ public sealed class MarketplaceDatabaseService(IApplicationStorage storage) : IM
         if (!HasCatalog) return null;
         await using var connection = CreateReadOnlyConnection();
         await connection.OpenAsync(cancellationToken);
-        return await ScalarAsync(connection, Query.Marketplace.Revision, cancellationToken) as long?;
+        return await PackagedDatabase.ScalarAsync(connection, Query.Marketplace.Revision, cancellationToken) as long?;
     }
 
     public string CreateStagingPath() =>
@@ -45,12 +45,12 @@ public sealed class MarketplaceDatabaseService(IApplicationStorage storage) : IM
             try
             {
                 await connection.OpenAsync(cancellationToken);
-                Check(await ScalarAsync(connection, Query.Marketplace.SchemaVersion, cancellationToken) is long version && version == manifest.SchemaVersion, "schema version");
-                Check(await ScalarAsync(connection, Query.Marketplace.Integrity, cancellationToken) is "ok", "integrity");
-                Check(await ScalarAsync(connection, Query.Marketplace.ForeignKeys, cancellationToken) is null, "foreign key");
+                Check(await PackagedDatabase.ScalarAsync(connection, Query.Marketplace.SchemaVersion, cancellationToken) is long version && version == manifest.SchemaVersion, "schema version");
+                Check(await PackagedDatabase.ScalarAsync(connection, Query.Marketplace.Integrity, cancellationToken) is "ok", "integrity");
+                Check(await PackagedDatabase.ScalarAsync(connection, Query.Marketplace.ForeignKeys, cancellationToken) is null, "foreign key");
                 // Preparing fails when a table or column that the searches read is missing.
-                await ScalarAsync(connection, Query.Marketplace.ValidateShape, cancellationToken);
-                Check(await ScalarAsync(connection, Query.Marketplace.Revision, cancellationToken) is long revision && revision == manifest.Revision, "revision");
+                await PackagedDatabase.ScalarAsync(connection, Query.Marketplace.ValidateShape, cancellationToken);
+                Check(await PackagedDatabase.ScalarAsync(connection, Query.Marketplace.Revision, cancellationToken) is long revision && revision == manifest.Revision, "revision");
             }
             catch (SqliteException ex) { throw new InvalidDataException("The catalog snapshot is not a catalog that can be read.", ex); }
         }
@@ -63,13 +63,5 @@ public sealed class MarketplaceDatabaseService(IApplicationStorage storage) : IM
     private static void Check(bool passed, string check)
     {
         if (!passed) throw new InvalidDataException($"The catalog snapshot fails the {check} check.");
-    }
-
-    private static async Task<object?> ScalarAsync(SqliteConnection connection, string sql, CancellationToken cancellationToken)
-    {
-        await using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        var value = await command.ExecuteScalarAsync(cancellationToken);
-        return value is DBNull ? null : value;
     }
 }

@@ -44,8 +44,17 @@ internal static class PackagedDatabase
     {
         await using var connection = new SqliteConnection(ReadOnly(path));
         await connection.OpenAsync(cancellationToken);
+        return await ScalarAsync(connection, Query.ContentDatabaseVersion, cancellationToken) as string;
+    }
+
+    /// <summary>
+    /// The first column of the first row, with NULL as null.
+    /// </summary>
+    public static async Task<object?> ScalarAsync(SqliteConnection connection, string sql, CancellationToken cancellationToken)
+    {
         await using var command = connection.CreateCommand();
-        command.CommandText = Query.ContentDatabaseVersion;
-        return await command.ExecuteScalarAsync(cancellationToken) as string;
+        command.CommandText = sql;
+        var value = await command.ExecuteScalarAsync(cancellationToken);
+        return value is DBNull ? null : value;
     }
 }
